@@ -557,7 +557,7 @@ namespace PeakRecord
         {
             try
             {
-                Player localPlayer = PhotonNetwork.LocalPlayer;
+                Photon.Realtime.Player localPlayer = PhotonNetwork.LocalPlayer;
                 if (localPlayer == null) return "Player";
                 string nickName = localPlayer.NickName;
                 // A generic Photon nickname is replaced by the locally resolved name when one
@@ -1232,14 +1232,14 @@ namespace PeakRecord
                 catch { return; }
                 if (!connected) return;
 
-                Player[] players = PhotonNetwork.PlayerList;
+                Photon.Realtime.Player[] players = PhotonNetwork.PlayerList;
                 if (players == null) return;
 
                 bool rosterChanged = false;
                 _polledActors.Clear();
                 for (int i = 0; i < players.Length; i++)
                 {
-                    Player player = players[i];
+                    Photon.Realtime.Player player = players[i];
                     // Entries with an actor number of 0 or below are ignored.
                     if (player == null || player.ActorNumber <= 0) continue;
                     int actor = player.ActorNumber;
@@ -1304,7 +1304,7 @@ namespace PeakRecord
             _presentActors.Clear();
             try
             {
-                Player[] players = PhotonNetwork.PlayerList;
+                Photon.Realtime.Player[] players = PhotonNetwork.PlayerList;
                 if (players == null) return;
                 for (int i = 0; i < players.Length; i++)
                     if (players[i] != null && players[i].ActorNumber > 0)
@@ -1409,7 +1409,7 @@ namespace PeakRecord
         {
             try
             {
-                Player owner = c.photonView.Owner;
+                Photon.Realtime.Player owner = c.photonView.Owner;
                 return owner != null ? owner.UserId : "";
             }
             catch { return ""; }
@@ -2294,7 +2294,7 @@ namespace PeakRecord
         /// <summary>
         /// 从 PUN 的 RPC Hashtable 中取出 viewId / prefix / 时间戳 / 方法名 / 参数并记录。
         /// </summary>
-        public void NoteRpcExecuted(Hashtable rpcData, Player sender, bool localSend)
+        public void NoteRpcExecuted(Hashtable rpcData, Photon.Realtime.Player sender, bool localSend)
         {
             if (!_recording || rpcData == null) return;
             try

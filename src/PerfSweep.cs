@@ -79,7 +79,7 @@ namespace PeakRecord
                             _harmony.Patch(method,
                                 prefix: new HarmonyMethod(_preMethod),
                                 postfix: new HarmonyMethod(_postMethod),
-                                transpiler: null, finalizer: null, ilmanipulator: null);
+                                transpiler: null, finalizer: null);
                             var key = method as MethodBase;
                             var display = type.FullName + "." + name;
                             // Names and Keys only grow. A later Apply reuses an existing key

@@ -353,7 +353,7 @@ namespace PeakRecord
         {
             try
             {
-                if (ReplayCameraController.Mode != ReplayCameraController.CameraMode.FreeCam) return; // 只管自由视角
+                if (ReplayCameraController.Mode != ReplayCameraController.ViewMode.FreeCam) return; // 只管自由视角
                 int hostActor;
                 float hostMs;
                 string hostKind;
@@ -660,7 +660,7 @@ namespace PeakRecord
             // 重开前抓取 freecam 机位, 快进结束后恢复。
             try
             {
-                if (ReplayCameraController.Mode == ReplayCameraController.CameraMode.FreeCam)
+                if (ReplayCameraController.Mode == ReplayCameraController.ViewMode.FreeCam)
                 {
                     ReplayView.FreeCamPose pose;
                     if (ReplayView.TryCaptureFreeCamPose(out pose))

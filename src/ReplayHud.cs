@@ -200,7 +200,7 @@ namespace PeakRecord
             try { AdvanceFeed(engine); } catch (Exception ex) { LogHudError("事件推进", ex); }
 
             if (RecordSettings.HudShowInfo) DrawInfoPanel(engine);
-            if (RecordSettings.HudShowPlayers && ReplayCameraController.Mode == ViewMode.FirstPerson) DrawPlayersPanel(engine);
+            if (RecordSettings.HudShowPlayers && ReplayCameraController.Mode == ReplayCameraController.ViewMode.FirstPerson) DrawPlayersPanel(engine);
             if (RecordSettings.HudShowFeed) DrawFeedPanel(engine);
             if (RecordSettings.HudShowTimeline) DrawTimelinePanel(engine);
             DrawSystemMessages(engine);

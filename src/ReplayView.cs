@@ -135,7 +135,7 @@ public static class ReplayView
         {
             ApplyCameraPose(pose);
             // The saved pose changes only in Free mode.
-            if (ReplayCameraController.Mode == ReplayCameraController.ViewMode.Free)
+            if (ReplayCameraController.Mode == ReplayCameraController.ViewMode.FreeCam)
                 _savedFreeCamPose = pose;
             // Without a controller, the pose waits as pending, while the main camera has already
             // moved.
