@@ -16,7 +16,7 @@ namespace PeakRecord
     public static class PerfSweep
     {
         /// <summary>
-        /// A separate Harmony id lets UnpatchSelf in Remove detach only these probes and leave the
+        /// A separate Harmony id lets UnpatchAll(SweepId) in Remove detach only these probes and leave the
         /// mod's other patches in place.
         /// </summary>
         private const string SweepId = "com.github.jallaria.peakrecord.perfsweep";
@@ -107,7 +107,7 @@ namespace PeakRecord
             _applied = false;
             try
             {
-                _harmony?.UnpatchSelf();
+                _harmony?.UnpatchAll(SweepId);
                 _harmony = null;
                 Plugin.Log?.LogInfo($"[性能扫描] 已摘掉 {PatchedCount} 个计时探针。");
             }
