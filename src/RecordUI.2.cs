@@ -446,7 +446,7 @@ namespace PeakRecord
             {
                 if (RecordSettings.MarkerKeyValue != KeyCode.None)
                 {
-                    int idx = RecordSettings.MarkerKeyOptionValue;
+                    int idx = (int)RecordSettings.MarkerKeyOptionValue;
                     if (RecordSettings.MarkerKeyChoices != null && idx >= 0 && idx < RecordSettings.MarkerKeyChoices.Count)
                     {
                         string choice = RecordSettings.MarkerKeyChoices[idx];
@@ -467,7 +467,7 @@ namespace PeakRecord
             {
                 if (RecordSettings.MenuKeyValue != KeyCode.None)
                 {
-                    int idx = RecordSettings.MenuKeyOptionValue;
+                    int idx = (int)RecordSettings.MenuKeyOptionValue;
                     if (RecordSettings.MenuKeyChoices != null && idx >= 0 && idx < RecordSettings.MenuKeyChoices.Count)
                     {
                         string choice = RecordSettings.MenuKeyChoices[idx];
@@ -846,7 +846,7 @@ namespace PeakRecord
         }
         private static string DescribeVoiceMode()
         {
-            byte mode = RecordSettings.VoiceMode;
+            byte mode = (byte)RecordSettings.VoiceMode;
             int index = Mathf.Clamp((int)mode, 0, RecordSettings.VoiceChoices.Count - 1);
             return RecordSettings.VoiceChoices[index];
         }

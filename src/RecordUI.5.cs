@@ -6,9 +6,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using ReplayFile = PeakRecord.ReplayFile;
-using ReplayPlayer = PeakRecord.ReplayPlayer;
-using Version = PeakRecord.Version;
 
 namespace PeakRecord {
     public static partial class RecordUI {

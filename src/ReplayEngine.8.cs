@@ -515,7 +515,25 @@ public sealed partial class ReplayEngine : MonoBehaviour
         catch (Exception e) { Plugin.Log?.LogWarning("恢复渲染器名单失败: " + e.Message); }
     }
 
-    public void LogDiagnostics() { }
+    public void LogDiagnostics()
+    {
+        try
+        {
+            var sb = new System.Text.StringBuilder();
+            sb.Append($"[回放诊断] 播放头 {PlayheadMs / 1000f:F1}s / {DurationMs / 1000f:F1}s, 播放中={Playing}, 已结束={Ended}, 倍速 {Speed:0.##}x, 替身 {_avatars.Count} 个");
+            for (int i = 0; i < _avatars.Count; i++)
+            {
+                ReplayAvatar a = _avatars[i];
+                if (a == null) continue;
+                Transform t = a.Character != null ? a.Character.transform : a.ProxyTransform;
+                sb.Append($"\n  玩家 {a.Actor} {a.PlayerName}: ")
+                    .Append(t != null ? $"位置 ({t.position.x:F2}, {t.position.y:F2}, {t.position.z:F2})" : "没有实体");
+            }
+            sb.Append($"\n  网络回放: 事件注入 {NetReplay.EventInjected}, 失败 {NetReplay.EventFailed}, 跳过 {NetReplay.EventSkipped}; RPC 送达 {NetReplay.RpcDispatched}, 失败 {NetReplay.RpcFailed}; 观察流 {NetReplay.SyncApplied}, 失败 {NetReplay.SyncFailed}");
+            Plugin.Log?.LogInfo(sb.ToString());
+        }
+        catch (Exception e) { Plugin.Log?.LogWarning("输出回放诊断失败: " + e.Message); }
+    }
 
     private static int EnableActiveRenderers(GameObject root)
     {

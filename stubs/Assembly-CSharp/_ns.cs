@@ -1,10 +1,5 @@
-namespace Peak { internal class __P {} }
-namespace Peak.Afflictions { internal class __P {} }
-namespace Zorro.Core { internal class __P {} }
+// Namespaces of the game's libraries that PeakRecord imports without using a type from them.
 namespace Zorro.Core.CLI { internal class __P {} }
 namespace Zorro.Core.Serizalization { internal class __P {} }
 namespace Zorro.UI { internal class __P {} }
-namespace Zorro.UI.Modal { internal class __P {} }
-namespace Zorro.Settings { internal class __P {} }
 namespace Zorro.Settings.UI { internal class __P {} }
-namespace Steamworks { internal class __P {} }

@@ -1,11 +1,3 @@
-namespace UnityEngine { internal class __P {} }
-namespace UnityEngine.UI { internal class __P {} }
-namespace UnityEngine.EventSystems { internal class __P {} }
-namespace UnityEngine.SceneManagement { internal class __P {} }
-namespace UnityEngine.Rendering { internal class __P {} }
-namespace UnityEngine.Events { internal class __P {} }
 namespace UnityEngine.Audio { internal class __P {} }
-namespace UnityEngine.InputSystem { internal class __P {} }
-namespace TMPro { internal class __P {} }
 namespace Unity.Mathematics { internal class __P {} }
 namespace Unity.Collections.LowLevel.Unsafe { internal class __P {} }
