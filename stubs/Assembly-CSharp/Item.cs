@@ -455,7 +455,7 @@ public class Backpack : Item
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCAddItemToBackpack(PhotonView playerView, byte slotID, byte backpackSlotID)
     {
-        Player player = playerView.GetComponent<Player>();
+        Player player = playerView != null ? playerView.GetComponent<Player>() : null;
         ItemSlot slot = player != null ? player.GetItemSlot(slotID) : null;
         if (slot == null || slot.IsEmpty() || data == null) return;
         if (!data.TryGetDataEntry(DataEntryKey.Backpack, out BackpackData contents)) return;

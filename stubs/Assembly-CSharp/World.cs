@@ -375,7 +375,7 @@ public class PointPinger : MonoBehaviourPun
 
 public class PointPing : MonoBehaviour
 {
-    public new MeshRenderer renderer;
+    public MeshRenderer renderer;
     public Material material;
     public Character owner;
 }

@@ -26,12 +26,9 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public event Action<LogLevel, object> LogEvent;
-
         public void Log(LogLevel level, object data)
         {
             Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-            LogEvent?.Invoke(level, data);
         }
 
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);

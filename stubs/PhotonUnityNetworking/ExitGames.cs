@@ -32,16 +32,6 @@ namespace ExitGames.Client.Photon
             return new DictionaryEntryEnumerator(((IDictionary)this).GetEnumerator());
         }
 
-        public object Clone()
-        {
-            var copy = new Hashtable(Count);
-            foreach (var pair in (Dictionary<object, object>)this)
-            {
-                copy[pair.Key] = pair.Value;
-            }
-            return copy;
-        }
-
         public override string ToString()
         {
             var sb = new StringBuilder("{");

@@ -57,14 +57,7 @@ namespace Photon.Pun
             photonView = view;
         }
 
-        public double SentServerTime => (uint)timeInt / 1000.0;
-
         public int SentServerTimestamp => timeInt;
-
-        public override string ToString()
-        {
-            return $"[PhotonMessageInfo: Sender='{Sender}' Senttime={SentServerTime}]";
-        }
     }
 
     public class PhotonStream
@@ -102,11 +95,6 @@ namespace Photon.Pun
             return readData[currentItem++];
         }
 
-        public object PeekNext()
-        {
-            return IsWriting ? null : readData[currentItem];
-        }
-
         public void SendNext(object obj)
         {
             if (!IsWriting)
@@ -123,39 +111,6 @@ namespace Photon.Pun
         }
 
         internal List<object> WriteData => writeData;
-
-        public void Serialize(ref bool myBool) => SerializeValue(ref myBool);
-
-        public void Serialize(ref byte myByte) => SerializeValue(ref myByte);
-
-        public void Serialize(ref short value) => SerializeValue(ref value);
-
-        public void Serialize(ref int myInt) => SerializeValue(ref myInt);
-
-        public void Serialize(ref float obj) => SerializeValue(ref obj);
-
-        public void Serialize(ref string value) => SerializeValue(ref value);
-
-        public void Serialize(ref Vector2 obj) => SerializeValue(ref obj);
-
-        public void Serialize(ref Vector3 obj) => SerializeValue(ref obj);
-
-        public void Serialize(ref Quaternion obj) => SerializeValue(ref obj);
-
-        public void Serialize(ref Player obj) => SerializeValue(ref obj);
-
-        private void SerializeValue<T>(ref T value)
-        {
-            if (IsWriting)
-            {
-                writeData.Add(value);
-            }
-            else if (readData.Length > currentItem)
-            {
-                value = (T)readData[currentItem];
-                currentItem++;
-            }
-        }
     }
 
     public class PhotonView : MonoBehaviour

@@ -27,11 +27,7 @@ namespace Photon.Realtime
 
         public string UserId { get; set; }
 
-        public bool IsInactive { get; set; }
-
         public Hashtable CustomProperties { get; set; }
-
-        public object TagObject { get; set; }
 
         public bool IsMasterClient => RoomReference != null && RoomReference.MasterClientId == ActorNumber;
 
@@ -172,18 +168,10 @@ namespace Photon.Realtime
     public enum DisconnectCause
     {
         None,
-        ExceptionOnConnect,
         Exception,
         ServerTimeout,
         ClientTimeout,
         DisconnectByServerLogic,
-        DisconnectByServerReasonUnknown,
-        InvalidAuthentication,
-        CustomAuthenticationFailed,
-        AuthenticationTicketExpired,
-        MaxCcuReached,
-        InvalidRegion,
-        OperationNotAllowedInCurrentState,
         DisconnectByClientLogic
     }
 

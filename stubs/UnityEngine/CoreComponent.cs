@@ -2,7 +2,6 @@
 // the frame loop (StandInLoop) sends MonoBehaviour messages found by reflection.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
