@@ -25,6 +25,9 @@ namespace PeakRecord.Tests
         public Boot(Action<string> prepareRoot = null)
         {
             StandInLoop.Reset();
+            CloseLog();
+            // Settings are static: start each boot from the defaults, as a new process would.
+            typeof(RecordSettings).TypeInitializer.Invoke(null, null);
             Root = Path.Combine(Path.GetTempPath(), "peakrec-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
             BepInEx.Paths.GameRootPath = Root;
@@ -75,12 +78,16 @@ namespace PeakRecord.Tests
             return (me, bob);
         }
 
+        // The plug-in's log keeps one writer open for the process; a new game root needs a new one.
+        private static void CloseLog() =>
+            typeof(PeakLog).GetMethod("CloseWriter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+
         public void Dispose()
         {
             StandInLoop.Quit();
             StandInLoop.Reset();
             new Harmony(Plugin.Id).UnpatchAll();
-            typeof(PeakLog).GetMethod("CloseWriter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            CloseLog();
             try { Directory.Delete(Root, true); } catch { }
         }
     }
