@@ -1,7 +1,6 @@
 // Stand-in for BepInEx's plug-in base (BaseUnityPlugin), its attributes, PluginInfo and Paths.
 using System;
 using System.IO;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 
@@ -46,8 +45,6 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        private ConfigFile _config;
-
         protected BaseUnityPlugin()
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
@@ -62,18 +59,6 @@ namespace BepInEx
         public PluginInfo Info { get; }
 
         protected ManualLogSource Logger { get; }
-
-        public ConfigFile Config
-        {
-            get
-            {
-                if (_config == null)
-                {
-                    _config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"), false);
-                }
-                return _config;
-            }
-        }
     }
 
     public static class Paths
@@ -93,7 +78,5 @@ namespace BepInEx
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
 
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 }
