@@ -173,7 +173,7 @@ namespace PeakRecord
 
 		private static void Teardown()
 		{
-			if (PerfSweep.Applied) { try { PerfSweep.Remove(); } catch { } }
+			if (PerfSweep.Applied && !PeakRecorder.ReplayActive) { try { PerfSweep.Remove(); } catch { } }
 			if (!_hooked) return;
 			_hooked = false;
 			try

@@ -812,7 +812,7 @@ namespace PeakRecord
                     "网络事件: " + netEvents + " 条    语音: " + DescribeVoiceMode());
             }
             if (_recSizeText != null)
-                SetLiveText(_recSizeText, "当前文件大小: " + DescribeJournalSize(recorder.JournalPath));
+                SetLiveText(_recSizeText, "当前文件大小: " + DescribeJournalSize(RecordJournal.Active ? RecordJournal.CurrentPath : recorder.JournalPath));
         }
         private static void SetLiveText(TMP_Text label, string text)
         {

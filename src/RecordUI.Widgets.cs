@@ -353,8 +353,8 @@ namespace PeakRecord
                 return clamped;
             }
 
-            // 以 min 为起点按 step 取整，再压回范围；去掉浮点尾差（0.1 × 3 = 0.30000001）
-            float snapped = min + Mathf.Round((clamped - min) / step) * step;
+            // 取最近的 step 整数倍，再压回范围；去掉浮点尾差（0.1 × 3 = 0.30000001）
+            float snapped = Mathf.Round(clamped / step) * step;
             return (float)Math.Round(Mathf.Clamp(snapped, min, max), 4);
         }
 

@@ -331,7 +331,7 @@ namespace PeakRecord
             // 就地推进
             PlayheadMs = target;
             FinishSeek(before, target, "");
-            ClearStateMismatch();
+            if (!(UseEventStream && target < before - MidGameStartThresholdMs)) ClearStateMismatch();
             // Clamping can leave the target equal to the old playhead. The pause, completion state
             // and camera clamp happen only on a real move.
             bool moved = Mathf.Abs(PlayheadMs - before) >= 0.5f;

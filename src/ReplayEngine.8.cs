@@ -619,16 +619,18 @@ public sealed partial class ReplayEngine : MonoBehaviour
 
     private void UpdateTrail(ReplayAvatar avatar, Vector3 position)
     {
-        if (!RecordSettings.TrajectoryEnabled) return;
         if (avatar.NativeTrail != null)
         {
-            bool shouldEmit = !avatar.Dead;
-            // The native trail stops emitting while dead, and its colours are reapplied every
-            // frame while alive.
+            bool shouldEmit = !avatar.Dead && RecordSettings.TrajectoryEnabled;
+            // Turning trails off also wipes what the native trail has drawn.
+            if (!RecordSettings.TrajectoryEnabled && avatar.NativeTrail.emitting) avatar.NativeTrail.Clear();
+            // The native trail stops emitting while dead or off, and its colours are reapplied
+            // every frame while alive.
             if (avatar.NativeTrail.emitting != shouldEmit) avatar.NativeTrail.emitting = shouldEmit;
             if (shouldEmit) ApplyTrailColors(avatar.NativeTrail, avatar.Color);
             return;
         }
+        if (!RecordSettings.TrajectoryEnabled) return;
         if (avatar.Trail == null) return;
         int now = (int)PlayheadMs;
         // Points are sampled at most once per 500 ms of playhead time.

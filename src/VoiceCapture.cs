@@ -46,7 +46,7 @@ namespace PeakRecord
         private sealed class ActorVoice
         {
             public VoiceSegment Current;
-            public float SilentFor;
+            public float SilentFor = SilenceHoldSeconds;
             public float ResampleAccumulator;
             public readonly List<VoiceSegment> Finished = new List<VoiceSegment>();
             public int SourceRate = 48000;

@@ -147,6 +147,7 @@ public static partial class GameStandIn
     private static void BuildCameraAndHud()
     {
         GameObject camera = new GameObject("MainCamera");
+        camera.tag = "MainCamera";
         camera.AddComponent<Camera>();
         camera.AddComponent<MainCamera>();
         camera.transform.position = new Vector3(0f, 2f, -4f);
@@ -278,6 +279,7 @@ public static partial class GameStandIn
         ping.material = new Material(Shader.Find("Standard")) { name = "M_PointPing" };
         ping.renderer.sharedMaterial = ping.material;
         Resources.Register("PointPing", _pingPrefab);
+        _pingPrefab.SetActive(true);
         return _pingPrefab;
     }
 

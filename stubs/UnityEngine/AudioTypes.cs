@@ -99,7 +99,8 @@ namespace UnityEngine
         public void Play()
         {
             if (clip == null) return;
-            m_Position = 0.0;
+            // A stopped source starts where time/timeSamples put it; a playing one restarts.
+            if (m_Playing) m_Position = 0.0;
             m_Paused = false;
             if (!m_Playing)
             {
