@@ -8,11 +8,15 @@ namespace UnityEngine
 {
     public static class Time
     {
+        // Kept in double and handed out as float, as the engine does, so long runs don't drift.
+        private static double _time;
+        private static double _unscaledTime;
+
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float time { get; internal set; }
-        public static float unscaledTime { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
+        public static float time => (float)_time;
+        public static float unscaledTime => (float)_unscaledTime;
+        public static float realtimeSinceStartup => (float)_unscaledTime;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
@@ -22,9 +26,8 @@ namespace UnityEngine
             frameCount++;
             unscaledDeltaTime = dt;
             deltaTime = dt * timeScale;
-            time += deltaTime;
-            unscaledTime += dt;
-            realtimeSinceStartup += dt;
+            _time += deltaTime;
+            _unscaledTime += dt;
         }
     }
 
