@@ -678,7 +678,7 @@ namespace PeakRecord
                 // 把这份已完整导出的记录又当成"崩溃恢复"捞出来
                 PeakRecorder recorder = PeakRecorder.Instance;
                 // This runs only after Save has returned, so a failed save keeps the journal.
-                if (recorder != null && !string.IsNullOrEmpty(recorder.JournalPath))
+                if (recorder != null && data == recorder.Data && !string.IsNullOrEmpty(recorder.JournalPath))
                 {
                     RecordJournal.RemoveFile(recorder.JournalPath);
                 }

@@ -504,10 +504,7 @@ public class Action_ApplyMassAffliction : ItemActionBase
         Character local = Character.localCharacter;
         if (local == null || local.refs == null || local.refs.afflictions == null) return;
         if (Vector3.Distance(local.Center, transform.position) > radius) return;
-        var statuses = local.refs.afflictions.currentStatuses;
-        int index = (int)statusType;
-        if (statuses != null && index < statuses.Length)
-            statuses[index] = Mathf.Clamp01(statuses[index] + amount);
+        local.refs.afflictions.AddStatus(statusType, amount);
     }
 }
 

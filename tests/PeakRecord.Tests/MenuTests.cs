@@ -268,23 +268,36 @@ namespace PeakRecord.Tests
         {
             Recorded();
             string part = null;
-            var boot = Start(root => part = Put(_part));
+            var boot = Start(root => part = Put(_part, minutesAgo: 30));
             Assert.Contains("发现 1 个未完成的录制文件(可直接回放/导出)。", boot.LogText);
+
+            // This session's recording is stopped from the menu: its journal stays as well.
+            var (me, _) = boot.EnterLevel();
+            Walk(me, 0.5f);
             OpenMenu(boot);
+            Click("Stop Recording");
+            string stopped = Parts().Single(p => p != part);
+            SceneManager.LoadScene("Title");
+            boot.Run(0.2f);
+
             Click("文件");
             ShowParts(false);
             Assert.Empty(FileRows());
             ShowParts(true);
+            Assert.Equal(2, FileRows().Length);
             ClickFile(_part.name);
             Click("把选中的未完成记录打包成 .peakrec");
             string packed = Directory.GetFiles(RecordPack.DefaultExportDirectory(), "*.peakrec").Single();
             Assert.Equal("已导出: " + Path.GetFileName(packed), Status);
             Assert.True(File.Exists(part));
+            Assert.True(File.Exists(stopped));
             RecordData data = RecordPack.LoadAny(packed, "", out string error);
             Assert.True(data != null, error);
             Assert.Equal(2, data.Tracks.Count);
 
+            // The selection stays when the list hides unfinished recordings again.
             ClickFile(_part.name);
+            ShowParts(false);
             Click("Replay Selected File");
             WaitForReplay(boot);
             Assert.Equal(2, ReplayEngine.Instance.Avatars.Count);
