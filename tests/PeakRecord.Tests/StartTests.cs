@@ -21,6 +21,13 @@ namespace PeakRecord.Tests
             GameObject core = GameObject.Find("PeakRecord_Core");
             Assert.NotNull(core.GetComponent<PeakRecorder>());
             Assert.NotNull(core.GetComponent<CursorKeeper>());
+
+            // The title screen's CREDITS button now opens the menu.
+            boot.Run(1.1f);
+            UnityEngine.UI.Button button = UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>()
+                .Single(t => t.text == "PEAK RECORD").GetComponentInParent<UnityEngine.UI.Button>();
+            button.onClick.Invoke();
+            Assert.True(RecordUI.WindowOpen);
         }
 
         [Fact]
