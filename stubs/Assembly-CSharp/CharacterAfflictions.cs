@@ -90,13 +90,6 @@ public class CharacterAfflictions : MonoBehaviour
         }
     }
 
-    public void AddAffliction(Affliction affliction)
-    {
-        affliction.character = character;
-        afflictionList.Add(affliction);
-        affliction.OnApplied();
-    }
-
     public void RemoveAffliction(Affliction affliction, bool immediate, bool fromRpc)
     {
         if (afflictionList.Remove(affliction)) affliction.OnRemoved();
@@ -123,14 +116,9 @@ namespace Peak.Afflictions
     [Serializable]
     public class Affliction
     {
-        public Character character;
         public float totalTime;
         public float timeElapsed;
         public float bonusTime;
-
-        public virtual void OnApplied()
-        {
-        }
 
         public virtual void UpdateEffect()
         {

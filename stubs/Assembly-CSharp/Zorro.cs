@@ -82,8 +82,6 @@ namespace Zorro.Core
         public bool IsSome;
         public T Value;
 
-        public bool IsNone => !IsSome;
-
         public static Optionable<T> None => default;
 
         public static Optionable<T> Some(T value)

@@ -1,22 +1,9 @@
-// Stand-in for BepInEx.Logging: log sources and levels; every message goes to the console.
+// Stand-in for BepInEx.Logging: the log sources BepInEx hands to a plug-in.
 using System;
 using System.Collections.Generic;
 
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel
-    {
-        None = 0,
-        Fatal = 1,
-        Error = 2,
-        Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
-    }
-
     public class ManualLogSource : IDisposable
     {
         public ManualLogSource(string sourceName)
@@ -25,23 +12,6 @@ namespace BepInEx.Logging
         }
 
         public string SourceName { get; }
-
-        public void Log(LogLevel level, object data)
-        {
-            Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-        }
-
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-
-        public void LogError(object data) => Log(LogLevel.Error, data);
-
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
         public void Dispose()
         {

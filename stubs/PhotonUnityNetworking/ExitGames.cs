@@ -118,13 +118,7 @@ namespace ExitGames.Client.Photon
     {
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
 
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
-
         public DeliveryMode DeliveryMode;
-
-        public bool Encrypt;
-
-        public byte Channel;
 
         public bool Reliability
         {

@@ -2,8 +2,6 @@
 // Instantiate/Destroy, RPCs through ExecuteRpc, events through RaiseEventInternal and the
 // client's OnEvent, and observation streams. ConnectUsingSettings/CreateRoom give an online
 // room with no server behind it: what is sent to this client comes back, the rest goes nowhere.
-// StandInRemoteInstantiate is the stand-in's own addition: it delivers another actor's
-// instantiate event (202) through the client's OnEvent.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -159,12 +157,6 @@ namespace Photon.Pun
 
         public static Player LocalPlayer => NetworkingClient.LocalPlayer;
 
-        public static string NickName
-        {
-            get => NetworkingClient.NickName;
-            set => NetworkingClient.NickName = value;
-        }
-
         public static bool IsConnected => offlineMode || NetworkingClient.IsConnected;
 
         public static bool InRoom => CurrentRoom != null;
@@ -183,19 +175,6 @@ namespace Photon.Pun
             }
         }
 
-        public static Player MasterClient
-        {
-            get
-            {
-                if (offlineMode)
-                {
-                    return LocalPlayer;
-                }
-                var room = CurrentRoom;
-                return room?.GetPlayer(room.MasterClientId);
-            }
-        }
-
         public static Player[] PlayerList
         {
             get
@@ -205,11 +184,7 @@ namespace Photon.Pun
             }
         }
 
-        public static Player[] PlayerListOthers => PlayerList.Where(p => p.ActorNumber != LocalPlayer.ActorNumber).ToArray();
-
         public static int ServerTimestamp => (int)(long)(UnityEngine.Time.realtimeSinceStartup * 1000.0);
-
-        public static double Time => (uint)ServerTimestamp / 1000.0;
 
         public static void AddCallbackTarget(object target)
         {
@@ -337,32 +312,6 @@ namespace Photon.Pun
                 return null;
             }
             return NetworkInstantiate(prefabName, position, rotation, group, data, null, LocalPlayer.ActorNumber, ServerTimestamp, 0, true);
-        }
-
-        public static GameObject StandInRemoteInstantiate(Player sender, string prefabName, Vector3 position, Quaternion rotation)
-        {
-            var template = (PrefabPool as DefaultPool)?.LoadPrefab(prefabName);
-            if (template == null || sender == null)
-            {
-                Debug.LogError("StandInRemoteInstantiate: no prefab \"" + prefabName + "\" in the DefaultPool, or no sender.");
-                return null;
-            }
-            var viewIds = new int[template.GetComponentsInChildren<PhotonView>(true).Length];
-            for (int i = 0; i < viewIds.Length; i++)
-            {
-                viewIds[i] = AllocateViewID(sender.ActorNumber);
-            }
-            var content = new Hashtable();
-            content[(byte)0] = prefabName;
-            content[(byte)1] = position;
-            content[(byte)2] = rotation;
-            content[(byte)4] = viewIds;
-            content[(byte)6] = ServerTimestamp;
-            var evData = new EventData { Code = InstantiateEvent };
-            evData.Parameters[evData.CustomDataKey] = content;
-            evData.Parameters[evData.SenderKey] = sender.ActorNumber;
-            NetworkingClient.OnEvent(evData);
-            return viewIds.Length > 0 ? GetPhotonView(viewIds[0])?.gameObject : null;
         }
 
         private static GameObject NetworkInstantiate(string prefabName, Vector3 position, Quaternion rotation, byte group, object[] data,

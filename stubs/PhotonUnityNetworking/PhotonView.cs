@@ -56,8 +56,6 @@ namespace Photon.Pun
             timeInt = timestamp;
             photonView = view;
         }
-
-        public int SentServerTimestamp => timeInt;
     }
 
     public class PhotonStream
@@ -80,8 +78,6 @@ namespace Photon.Pun
         }
 
         public bool IsWriting { get; }
-
-        public bool IsReading => !IsWriting;
 
         public int Count => IsWriting ? writeData.Count : readData.Length;
 
@@ -155,11 +151,7 @@ namespace Photon.Pun
 
         public int ControllerActorNr { get; set; }
 
-        public bool IsRoomView => CreatorActorNr == 0;
-
         public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr);
-
-        public Player Controller => ControllerActorNr == 0 ? PhotonNetwork.MasterClient : PhotonNetwork.CurrentRoom?.GetPlayer(ControllerActorNr);
 
         public bool IsMine
         {
@@ -310,26 +302,6 @@ namespace Photon.Pun
         }
 
         public virtual void OnLeftRoom()
-        {
-        }
-
-        public virtual void OnPlayerEnteredRoom(Player newPlayer)
-        {
-        }
-
-        public virtual void OnPlayerLeftRoom(Player otherPlayer)
-        {
-        }
-
-        public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged)
-        {
-        }
-
-        public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps)
-        {
-        }
-
-        public virtual void OnMasterClientSwitched(Player newMasterClient)
         {
         }
     }

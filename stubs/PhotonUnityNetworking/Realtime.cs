@@ -29,8 +29,6 @@ namespace Photon.Realtime
 
         public Hashtable CustomProperties { get; set; }
 
-        public bool IsMasterClient => RoomReference != null && RoomReference.MasterClientId == ActorNumber;
-
         internal void ChangeLocalID(int newID)
         {
             ActorNumber = newID;
@@ -158,8 +156,6 @@ namespace Photon.Realtime
 
         public EventCaching CachingOption;
 
-        public byte InterestGroup;
-
         public int[] TargetActors;
 
         public ReceiverGroup Receivers;
@@ -195,15 +191,6 @@ namespace Photon.Realtime
 
     public interface IInRoomCallbacks
     {
-        void OnPlayerEnteredRoom(Player newPlayer);
-
-        void OnPlayerLeftRoom(Player otherPlayer);
-
-        void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged);
-
-        void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps);
-
-        void OnMasterClientSwitched(Player newMasterClient);
     }
 
     public interface IOnEventCallback
@@ -220,14 +207,6 @@ namespace Photon.Realtime
         public Room CurrentRoom { get; set; }
 
         public bool IsConnected { get; internal set; }
-
-        public bool InRoom => CurrentRoom != null;
-
-        public string NickName
-        {
-            get => LocalPlayer.NickName;
-            set => LocalPlayer.NickName = value;
-        }
 
         public event Action<EventData> EventReceived;
 

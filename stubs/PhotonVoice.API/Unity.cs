@@ -89,19 +89,7 @@ namespace Photon.Voice.Unity
 
         public MicWrapperPusherOnAudioFilterRead Reader { get; }
 
-        public int SamplingRate => Error == null ? AudioSettings.outputSampleRate : 0;
-
-        public int Channels => Error == null ? mic.channels : 0;
-
         public string Error { get; private set; }
-
-        public void SetCallback(Action<float[]> callback)
-        {
-            if (Reader != null)
-            {
-                Reader.Callback = callback;
-            }
-        }
 
         public void Dispose()
         {

@@ -17,16 +17,7 @@ namespace Photon.Voice.Windows
 
         public int DeviceID { get; }
 
-        public int SamplingRate => 16000;
-
-        public int Channels => 1;
-
         public string Error => null;
-
-        public void SetCallback(Action<short[]> callback)
-        {
-            pushCallback = callback;
-        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void push(IntPtr buf, int lenBytes)

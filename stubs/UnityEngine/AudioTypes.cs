@@ -68,7 +68,6 @@ namespace UnityEngine
         private static double s_Carry;
 
         [NonSerialized] private bool m_Playing;
-        [NonSerialized] private bool m_Paused;
         [NonSerialized] private double m_Position;
 
         public AudioClip clip { get; set; }
@@ -82,7 +81,7 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
 
-        public bool isPlaying => m_Playing && !m_Paused;
+        public bool isPlaying => m_Playing;
 
         public float time
         {
@@ -90,18 +89,11 @@ namespace UnityEngine
             set => m_Position = clip != null ? Math.Max(0.0, value * (double)clip.frequency) : 0.0;
         }
 
-        public int timeSamples
-        {
-            get => (int)m_Position;
-            set => m_Position = Math.Max(0, value);
-        }
-
         public void Play()
         {
             if (clip == null) return;
-            // A stopped source starts where time/timeSamples put it; a playing one restarts.
+            // A stopped source starts where time put it; a playing one restarts.
             if (m_Playing) m_Position = 0.0;
-            m_Paused = false;
             if (!m_Playing)
             {
                 m_Playing = true;
@@ -112,14 +104,8 @@ namespace UnityEngine
         public void Stop()
         {
             m_Playing = false;
-            m_Paused = false;
             m_Position = 0.0;
             s_Playing.Remove(this);
-        }
-
-        public void Pause()
-        {
-            m_Paused = true;
         }
 
         internal static void Reset()
@@ -141,7 +127,7 @@ namespace UnityEngine
                     source.Stop();
                     continue;
                 }
-                if (source.m_Paused || !source.isActiveAndEnabled) continue;
+                if (!source.isActiveAndEnabled) continue;
                 source.Advance(n);
             }
         }

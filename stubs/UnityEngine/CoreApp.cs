@@ -70,22 +70,14 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimePlatform
-    {
-        WindowsPlayer = 2,
-        LinuxPlayer = 13
-    }
-
     public static class Application
     {
         private static readonly StackTraceLogType[] s_StackTraceLogTypes = { StackTraceLogType.ScriptOnly, StackTraceLogType.ScriptOnly,
             StackTraceLogType.ScriptOnly, StackTraceLogType.ScriptOnly, StackTraceLogType.ScriptOnly };
 
         public static string StandInRoot { get; set; } = Directory.GetCurrentDirectory();
-        public static bool isPlaying => true;
         public static bool isFocused => true;
         public static string version { get; set; } = "1.0";
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
         public static int targetFrameRate { get; set; } = -1;
         public static string dataPath => Path.Combine(StandInRoot, "Game_Data");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
@@ -99,11 +91,6 @@ namespace UnityEngine
         }
 
         public static bool CanStreamedLevelBeLoaded(string levelName) => !string.IsNullOrEmpty(levelName);
-
-        public static void Quit()
-        {
-            StandInLoop.RequestQuit();
-        }
     }
 
     public static class Screen

@@ -59,7 +59,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => m_ActiveSelf;

@@ -163,26 +163,13 @@ namespace UnityEngine
             return found.Count > 0 ? (T)found[0] : null;
         }
 
-        public static Object FindObjectOfType(Type type)
-        {
-            List<Object> found = World.FindObjects(type, false, true);
-            return found.Count > 0 ? found[0] : null;
-        }
-
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
             return ToArray<T>(World.FindObjects(typeof(T), includeInactive, false));
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return World.FindObjects(type, false, false).ToArray();
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object

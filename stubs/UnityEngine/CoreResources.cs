@@ -88,13 +88,6 @@ namespace UnityEngine
             }
             return (T)asset;
         }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            AsyncOperation op = new AsyncOperation();
-            op.Complete();
-            return op;
-        }
     }
 
     public static class PlayerPrefs
@@ -102,8 +95,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, object> s_Values = new Dictionary<string, object>();
 
         public static bool HasKey(string key) => s_Values.ContainsKey(key);
-        public static void SetString(string key, string value) => s_Values[key] = value;
-        public static void SetFloat(string key, float value) => s_Values[key] = value;
         public static string GetString(string key, string defaultValue) => s_Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
         public static float GetFloat(string key, float defaultValue) => s_Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
         public static void DeleteKey(string key) => s_Values.Remove(key);

@@ -49,16 +49,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-
-        public Matrix4x4 localToWorldMatrix
-        {
-            get
-            {
-                Matrix4x4 local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
-                return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
-            }
-        }
 
         public Transform parent
         {
@@ -124,26 +114,6 @@ namespace UnityEngine
             return false;
         }
 
-        public Transform Find(string n)
-        {
-            Transform current = this;
-            foreach (string part in n.Split('/'))
-            {
-                Transform next = null;
-                foreach (Transform child in current.m_Children)
-                {
-                    if (child.m_GameObject.m_Name == part)
-                    {
-                        next = child;
-                        break;
-                    }
-                }
-                if (next == null) return null;
-                current = next;
-            }
-            return current;
-        }
-
         public Vector3 TransformPoint(Vector3 position)
         {
             Vector3 p = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, position);
@@ -155,16 +125,6 @@ namespace UnityEngine
             Vector3 p = m_Parent == null ? position : m_Parent.InverseTransformPoint(position);
             p = Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition);
             return new Vector3(Div(p.x, m_LocalScale.x), Div(p.y, m_LocalScale.y), Div(p.z, m_LocalScale.z));
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 dir = worldPosition - position;
-            if (dir.sqrMagnitude > 1E-10f) rotation = Quaternion.LookRotation(dir, worldUp);
         }
 
     }
@@ -193,16 +153,6 @@ namespace UnityEngine
         {
             get => m_AnchoredPosition;
             set => m_AnchoredPosition = value;
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z);
-            set
-            {
-                m_AnchoredPosition = new Vector2(value.x, value.y);
-                m_LocalPosition.z = value.z;
-            }
         }
 
         public Vector2 sizeDelta

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Input and KeyCode: the key, mouse and axis state comes from StandInLoop
-// (Press/Hold/Release, PressMouse/HoldMouse/ReleaseMouse, MousePosition, SetAxis, Type).
+// (Press/Hold/Release, HoldMouse/ReleaseMouse, MousePosition, SetAxis, Type).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -160,13 +160,11 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKeyDown => InputState.Down.Count > 0;
         public static Vector3 mousePosition => InputState.MousePosition;
         public static Vector2 mouseScrollDelta => new Vector2(0f, GetAxis("Mouse ScrollWheel"));
         public static string inputString => InputState.Text;
 
         public static float GetAxis(string axisName) => InputState.Axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
     }
 
     internal static class InputState

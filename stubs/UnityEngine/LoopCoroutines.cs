@@ -81,19 +81,7 @@ namespace UnityEngine
         internal float m_Progress;
 
         public bool isDone => m_IsDone;
-        public float progress => m_Progress;
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (m_IsDone) value(this);
-                else m_Completed += value;
-            }
-            remove => m_Completed -= value;
-        }
 
         private Action<AsyncOperation> m_Completed;
 

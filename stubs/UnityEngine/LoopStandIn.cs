@@ -8,12 +8,10 @@ namespace UnityEngine
 {
     public static class StandInLoop
     {
-        private static bool s_QuitRequested;
         private static readonly List<MonoBehaviour> s_Buffer = new List<MonoBehaviour>();
 
         public static event Action Resetting;
 
-        public static int Frame => Time.frameCount;
         public static bool HasQuit { get; private set; }
         internal static bool InStep { get; private set; }
 
@@ -26,7 +24,6 @@ namespace UnityEngine
         public static void Press(KeyCode key) => InputState.Press(key);
         public static void Hold(KeyCode key) => InputState.Hold(key, true);
         public static void Release(KeyCode key) => InputState.Hold(key, false);
-        public static void PressMouse(int button) => InputState.Press(KeyCode.Mouse0 + button);
         public static void HoldMouse(int button) => InputState.Hold(KeyCode.Mouse0 + button, true);
         public static void ReleaseMouse(int button) => InputState.Hold(KeyCode.Mouse0 + button, false);
         public static void SetAxis(string name, float value) => InputState.Axes[name] = value;
@@ -56,18 +53,10 @@ namespace UnityEngine
             {
                 InStep = false;
             }
-            if (s_QuitRequested) Quit();
-        }
-
-        internal static void RequestQuit()
-        {
-            if (InStep) s_QuitRequested = true;
-            else Quit();
         }
 
         public static void Quit()
         {
-            s_QuitRequested = false;
             if (HasQuit) return;
             HasQuit = true;
             foreach (MonoBehaviour mb in World.Behaviours.ToArray())
@@ -92,7 +81,6 @@ namespace UnityEngine
             Cursor.visible = true;
             Time.timeScale = 1f;
             HasQuit = false;
-            s_QuitRequested = false;
             Resetting?.Invoke();
         }
 

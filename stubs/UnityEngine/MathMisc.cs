@@ -19,7 +19,6 @@ namespace UnityEngine
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int value) => Math.Abs(value);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-        public static float Log(float f) => (float)Math.Log(f);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
@@ -67,11 +66,6 @@ namespace UnityEngine
         public static float LerpAngle(float a, float b, float t)
         {
             return a + DeltaAngle(a, b) * Clamp01(t);
-        }
-
-        public static bool Approximately(float a, float b)
-        {
-            return Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
         }
 
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
@@ -128,11 +122,7 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
         public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -162,12 +152,7 @@ namespace UnityEngine
         }
 
         public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static bool operator ==(Color a, Color b) => a.Equals(b);
-        public static bool operator !=(Color a, Color b) => !a.Equals(b);
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
         public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
         public override bool Equals(object other) => other is Color c && Equals(c);
@@ -206,8 +191,6 @@ namespace UnityEngine
             return new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
         }
 
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
         private static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
 
         public override string ToString() => "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
@@ -233,22 +216,10 @@ namespace UnityEngine
         {
         }
 
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
         public float x { get => m_XMin; set => m_XMin = value; }
         public float y { get => m_YMin; set => m_YMin = value; }
         public float width { get => m_Width; set => m_Width = value; }
         public float height { get => m_Height; set => m_Height = value; }
-
-        public Vector2 position
-        {
-            get => new Vector2(m_XMin, m_YMin);
-            set
-            {
-                m_XMin = value.x;
-                m_YMin = value.y;
-            }
-        }
 
         public Vector2 size
         {
@@ -260,9 +231,7 @@ namespace UnityEngine
             }
         }
 
-        public Vector2 center => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
         public Vector2 min => new Vector2(xMin, yMin);
-        public Vector2 max => new Vector2(xMax, yMax);
 
         public float xMin
         {
@@ -304,9 +273,6 @@ namespace UnityEngine
         }
 
         public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
-
-        public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-        public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
 
         public bool Equals(Rect other)
         {

@@ -10,7 +10,6 @@ namespace UnityEngine
         [NonSerialized] private readonly Dictionary<string, bool> m_Bools = new Dictionary<string, bool>();
 
         public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out float v) ? v : 0f;
         public void SetBool(string name, bool value) => m_Bools[name] = value;
     }
 }

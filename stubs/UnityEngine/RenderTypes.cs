@@ -85,18 +85,11 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         private bool m_PlayOnAwake = true;
-        [NonSerialized] private bool m_Playing;
 
         public MainModule main => new MainModule(this);
-        public bool isPlaying => m_Playing;
-
-        public void Play() => m_Playing = true;
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            m_Playing = false;
-            if (!withChildren) return;
-            foreach (ParticleSystem child in GetComponentsInChildren<ParticleSystem>(true)) child.m_Playing = false;
         }
 
         public struct MainModule

@@ -28,16 +28,6 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded => m_Data != null && m_Data.isLoaded;
         public bool IsValid() => m_Data != null;
 
-        public GameObject[] GetRootGameObjects()
-        {
-            if (m_Data == null) return new GameObject[0];
-            GameObject[] result = new GameObject[m_Data.roots.Count];
-            for (int i = 0; i < result.Length; i++) result[i] = m_Data.roots[i].m_GameObject;
-            return result;
-        }
-
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object other) => other is Scene s && Equals(s);
         public override int GetHashCode() => handle;

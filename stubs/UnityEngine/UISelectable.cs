@@ -173,12 +173,6 @@ namespace UnityEngine.UI
         public Direction direction { get; set; }
         public RectTransform handleRect { get; set; }
 
-        public float value
-        {
-            get { return _value; }
-            set { Set(value, true); }
-        }
-
         internal void SetValueWithoutNotify(float input)
         {
             Set(input, false);

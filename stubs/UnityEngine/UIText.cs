@@ -28,7 +28,6 @@ namespace UnityEngine
     public struct CharacterInfo
     {
         public int index;
-        public int size;
     }
 
     public sealed class Font : Object
