@@ -16,16 +16,25 @@ namespace Photon.Voice.Unity
         public MicWrapper(string device, int suggestedFrequency)
         {
             this.device = device;
+            mic = StartMic(device, suggestedFrequency, out string error);
+            Error = error;
+        }
+
+        // Both readers record the device into a looping one-second clip.
+        internal static AudioClip StartMic(string device, int frequency, out string error)
+        {
+            error = null;
             if (Microphone.devices.Length == 0)
             {
-                Error = "No microphones found (Microphone.devices is empty)";
-                return;
+                error = "No microphones found (Microphone.devices is empty)";
+                return null;
             }
-            mic = Microphone.Start(device, true, 1, suggestedFrequency);
-            if (mic == null)
+            AudioClip clip = Microphone.Start(device, true, 1, frequency);
+            if (clip == null)
             {
-                Error = "Microphone.Start failed for device '" + device + "'";
+                error = "Microphone.Start failed for device '" + device + "'";
             }
+            return clip;
         }
 
         public int SamplingRate => Error == null ? mic.frequency : 0;
@@ -68,15 +77,10 @@ namespace Photon.Voice.Unity
         public MicWrapperPusher(string device, int suggestedFrequency)
         {
             this.device = device;
-            if (Microphone.devices.Length == 0)
-            {
-                Error = "No microphones found (Microphone.devices is empty)";
-                return;
-            }
-            mic = Microphone.Start(device, true, 1, suggestedFrequency);
+            mic = MicWrapper.StartMic(device, suggestedFrequency, out string error);
+            Error = error;
             if (mic == null)
             {
-                Error = "Microphone.Start failed for device '" + device + "'";
                 return;
             }
             gameObject = new GameObject("[PhotonVoice] MicWrapperPusher");
