@@ -26,8 +26,7 @@ namespace PeakRecord.Tests
         {
             StandInLoop.Reset();
             CloseLog();
-            // Settings are static: start each boot from the defaults, as a new process would.
-            typeof(RecordSettings).TypeInitializer.Invoke(null, null);
+            ResetSettings();
             Root = Path.Combine(Path.GetTempPath(), "peakrec-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
             BepInEx.Paths.GameRootPath = Root;
@@ -78,6 +77,9 @@ namespace PeakRecord.Tests
             return (me, bob);
         }
 
+        // Settings are static: each boot, and each test after one, starts from the defaults, as a new process would.
+        private static void ResetSettings() => typeof(RecordSettings).TypeInitializer.Invoke(null, null);
+
         // The plug-in's log keeps one writer open for the process; a new game root needs a new one.
         private static void CloseLog() =>
             typeof(PeakLog).GetMethod("CloseWriter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
@@ -88,6 +90,7 @@ namespace PeakRecord.Tests
             StandInLoop.Reset();
             new Harmony(Plugin.Id).UnpatchAll();
             CloseLog();
+            ResetSettings();
             try { Directory.Delete(Root, true); } catch { }
         }
     }

@@ -15,12 +15,7 @@ namespace PeakRecord.Tests
 
         Boot Start(string settingsJson) => _boot = BootWith(settingsJson);
 
-        public void Dispose()
-        {
-            if (_boot == null) return;
-            RestoreSettings();
-            _boot.Dispose();
-        }
+        public void Dispose() => _boot?.Dispose();
 
         static Dictionary<string, string> Embedded(string name)
         {

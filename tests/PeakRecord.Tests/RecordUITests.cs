@@ -19,23 +19,7 @@ namespace PeakRecord.Tests
 
         Boot Start(string settingsJson = Defaults) => _boot = BootWith(settingsJson);
 
-        public void Dispose()
-        {
-            if (_boot == null) return;
-            RestoreSettings();
-            _boot.Dispose();
-        }
-
-        /// <summary>Settings are static: put back what the tests change, for the tests after them.</summary>
-        internal static void RestoreSettings()
-        {
-            RecordSettings.SetPassword("");
-            RecordSettings.SetDynamicBoneCull(true);
-            RecordSettings.SetHudMaxPlayers(4);
-            RecordSettings.SetHudMaxDistance(60f);
-            RecordSettings.SetSeekStepSeconds(5);
-            RecordSettings.SetLanguageMode(0);
-        }
+        public void Dispose() => _boot?.Dispose();
 
         internal static Boot BootWith(string settingsJson)
         {

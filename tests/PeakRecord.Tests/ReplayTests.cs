@@ -92,18 +92,6 @@ namespace PeakRecord.Tests
     public abstract class ReplayTestBase : IDisposable
     {
         const string English = "{\"language\":1,\"menuKey\":0,\"markerKey\":0,\"password\":\"\"}";
-        /// <summary>The settings the replay tests change, as they were before: written back and loaded at the end.</summary>
-        const string Defaults = "{\"language\":0,\"replaySpeed\":1,\"trajectory\":true,\"hud\":true,\"hudInfoX\":0,\"hudInfoY\":0," +
-            "\"hudPlayersX\":0,\"hudPlayersY\":0,\"hudFeedX\":0,\"hudFeedY\":0,\"hudTimelineX\":0,\"hudTimelineY\":0,\"voiceGain\":1," +
-            "\"voiceMaster\":1,\"replaySfxVolume\":1,\"perfSweep\":false,\"ignoreBeachCampfire\":true,\"stateMismatchThreshold\":30}";
-        /// <summary>The replay keys the tests press, at their defaults (other tests rebind some).</summary>
-        static readonly string Keys = string.Concat(new (string Id, KeyCode Key)[]
-        {
-            ("play", KeyCode.P), ("seekBack", KeyCode.LeftArrow), ("seekForward", KeyCode.RightArrow), ("speedDown", KeyCode.DownArrow),
-            ("speedUp", KeyCode.UpArrow), ("speedReset", KeyCode.Backspace), ("reloadState", KeyCode.F5), ("trajectory", KeyCode.T),
-            ("hud", KeyCode.H), ("view", KeyCode.V), ("prevPlayer", KeyCode.LeftBracket), ("nextPlayer", KeyCode.RightBracket),
-            ("jumpStart", KeyCode.Home), ("moveForward", KeyCode.W), ("flyUp", KeyCode.Space), ("sprint", KeyCode.LeftShift)
-        }.Select(k => $",\"key.{k.Id}\":{(int)k.Key}"));
         readonly RecordedClimbs _climbs;
         protected Boot _boot;
 
@@ -112,22 +100,16 @@ namespace PeakRecord.Tests
         protected (string Name, byte[] Bytes) Duo => _climbs.Duo;
         protected (string Name, byte[] Bytes) Solo => _climbs.Solo;
 
-        public void Dispose()
-        {
-            if (_boot == null) return;
-            File.WriteAllText(RecordSettings.SettingsPath, Defaults.TrimEnd('}') + Keys + "}");
-            RecordSettings.Load();
-            _boot.Dispose();
-        }
+        public void Dispose() => _boot?.Dispose();
 
-        /// <summary>Boots with the settings (English, plus extra keys) and the file in the export folder.</summary>
+        /// <summary>Boots with the settings (English, plus extra ones) and the file in the export folder.</summary>
         protected Boot Start((string Name, byte[] Bytes) file, string extraSettings = "")
         {
             return _boot = new Boot(root =>
             {
                 string dir = Path.Combine(root, "BepInEx", "config", "PeakRecord");
                 Directory.CreateDirectory(dir);
-                File.WriteAllText(Path.Combine(dir, "settings.json"), English.TrimEnd('}') + Keys + extraSettings + "}");
+                File.WriteAllText(Path.Combine(dir, "settings.json"), English.TrimEnd('}') + extraSettings + "}");
                 Directory.CreateDirectory(RecordPack.DefaultExportDirectory());
                 File.WriteAllBytes(Path.Combine(RecordPack.DefaultExportDirectory(), file.Name), file.Bytes);
             });
