@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
@@ -77,12 +79,29 @@ namespace PeakRecord.Tests
             return (me, bob);
         }
 
-        // Settings are static: each boot, and each test after one, starts from the defaults, as a new process would.
-        private static void ResetSettings() => typeof(RecordSettings).TypeInitializer.Invoke(null, null);
+        // Settings are static: each boot, and each test after one, starts from the defaults, as a new
+        // process would. The defaults are taken when the test assembly loads, before any test runs; a
+        // readonly array (the replay keys) is refilled in place, since compiled code may hold on to it.
+        private static (FieldInfo Field, object Value)[] DefaultSettings;
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void TakeDefaultSettings() => DefaultSettings = typeof(RecordSettings)
+            .GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+            .Where(f => !f.IsLiteral && (!f.IsInitOnly || f.FieldType.IsArray))
+            .Select(f => (f, f.GetValue(null) is Array a ? a.Clone() : f.GetValue(null))).ToArray();
+
+        private static void ResetSettings()
+        {
+            foreach (var (field, value) in DefaultSettings)
+            {
+                if (field.IsInitOnly) Array.Copy((Array)value, (Array)field.GetValue(null), ((Array)value).Length);
+                else field.SetValue(null, value is Array a ? a.Clone() : value);
+            }
+        }
 
         // The plug-in's log keeps one writer open for the process; a new game root needs a new one.
         private static void CloseLog() =>
-            typeof(PeakLog).GetMethod("CloseWriter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            typeof(PeakLog).GetMethod("CloseWriter", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 
         public void Dispose()
         {

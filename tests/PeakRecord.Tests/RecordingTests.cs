@@ -35,34 +35,30 @@ namespace PeakRecord.Tests
         [Fact]
         public void ClimbSamplesEveryCharacterIntoTracksAndTheJournalGrowsEachAutosave()
         {
+            using var boot = new Boot();
             RecordSettings.SetAutoSaveInterval(2f);
-            try
-            {
-                using var boot = new Boot();
-                var (me, bob) = boot.EnterLevel();
-                string journal = RecordJournal.CurrentPath;
-                long first = new FileInfo(journal).Length;
-                Walk(boot, 1.5f, me, bob);
-                Assert.Equal(first, new FileInfo(journal).Length);
-                Walk(boot, 0.5f, me, bob);
-                Assert.True(WaitFor(() => new FileInfo(journal).Length > first));
-                long second = new FileInfo(journal).Length;
-                Walk(boot, 2f, me, bob);
-                Assert.True(WaitFor(() => new FileInfo(journal).Length > second));
+            var (me, bob) = boot.EnterLevel();
+            string journal = RecordJournal.CurrentPath;
+            long first = new FileInfo(journal).Length;
+            Walk(boot, 1.5f, me, bob);
+            Assert.Equal(first, new FileInfo(journal).Length);
+            Walk(boot, 0.5f, me, bob);
+            Assert.True(WaitFor(() => new FileInfo(journal).Length > first));
+            long second = new FileInfo(journal).Length;
+            Walk(boot, 2f, me, bob);
+            Assert.True(WaitFor(() => new FileInfo(journal).Length > second));
 
-                RecordData data = PeakRecorder.Instance.Data;
-                Assert.Equal(new[] { 1, 2 }, data.Tracks.Select(t => t.Actor).OrderBy(a => a));
-                foreach (ActorTrack track in data.Tracks)
-                {
-                    Assert.InRange(track.Samples.Count, 80, 90);
-                    Assert.True(track.Samples.Zip(track.Samples.Skip(1), (a, b) => b.TimeMs > a.TimeMs).All(x => x));
-                    Character c = track.Actor == 1 ? me : bob;
-                    Assert.Equal(c.GetBodypart(BodypartType.Hip).Rig.position.z, track.Samples[^1].Pz, 1);
-                }
-                Assert.True(data.Tracks.Single(t => t.Actor == 1).IsLocalOwner);
-                Assert.Equal("Bob", data.Tracks.Single(t => t.Actor == 2).PlayerName);
+            RecordData data = PeakRecorder.Instance.Data;
+            Assert.Equal(new[] { 1, 2 }, data.Tracks.Select(t => t.Actor).OrderBy(a => a));
+            foreach (ActorTrack track in data.Tracks)
+            {
+                Assert.InRange(track.Samples.Count, 80, 90);
+                Assert.True(track.Samples.Zip(track.Samples.Skip(1), (a, b) => b.TimeMs > a.TimeMs).All(x => x));
+                Character c = track.Actor == 1 ? me : bob;
+                Assert.Equal(c.GetBodypart(BodypartType.Hip).Rig.position.z, track.Samples[^1].Pz, 1);
             }
-            finally { RecordSettings.SetAutoSaveInterval(10f); }
+            Assert.True(data.Tracks.Single(t => t.Actor == 1).IsLocalOwner);
+            Assert.Equal("Bob", data.Tracks.Single(t => t.Actor == 2).PlayerName);
         }
 
         [Fact]
@@ -88,14 +84,10 @@ namespace PeakRecord.Tests
             Assert.Single(PeakRecorder.Instance.Data.Tracks);
 
             RecordSettings.SetRecordingEnabled(false);
-            try
-            {
-                RunManager.Instance.EndGame();
-                RunManager.Instance.StartRun();
-                MapHandler.InitializeMap();
-                Assert.False(PeakRecorder.Instance.IsRecording);
-            }
-            finally { RecordSettings.SetRecordingEnabled(true); }
+            RunManager.Instance.EndGame();
+            RunManager.Instance.StartRun();
+            MapHandler.InitializeMap();
+            Assert.False(PeakRecorder.Instance.IsRecording);
         }
 
         [Fact]

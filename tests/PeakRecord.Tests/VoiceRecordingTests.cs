@@ -100,15 +100,11 @@ namespace PeakRecord.Tests
             boot.Run(0.2f);
 
             RecordSettings.SetVoice(VoiceRecordMode.SpeechOnly);
-            try
-            {
-                boot.Run(0.1f);
-                native.push(IntPtr.Zero, 0);
-                Say(bob, 0.3f);
-                boot.Run(1f);
-                RunManager.Instance.EndGame();
-            }
-            finally { RecordSettings.SetVoice(VoiceRecordMode.Full); }
+            boot.Run(0.1f);
+            native.push(IntPtr.Zero, 0);
+            Say(bob, 0.3f);
+            boot.Run(1f);
+            RunManager.Instance.EndGame();
 
             VoiceSegment[] mine = PeakRecorder.Instance.Data.Voice.Where(v => v.Actor == 1).ToArray();
             Assert.Equal(3, mine.Length);
