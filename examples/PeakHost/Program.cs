@@ -38,9 +38,9 @@ public static class Program
         PhotonNetwork.OfflineMode = true;
         SceneManager.LoadScene("Level_1");
         Run(0.5f);
+        MapHandler.InitializeMap();
         Character me = GameStandIn.SpawnLocalCharacter(new Vector3(0f, 1f, 0f));
         Character bob = GameStandIn.SpawnRemoteCharacter(2, "Bob", new Vector3(2f, 1f, 0f));
-        MapHandler.InitializeMap();
         RunManager.Instance.StartRun();
 
         // Walk both up a slope for a few seconds.

@@ -71,9 +71,9 @@ namespace PeakRecord.Tests
             PhotonNetwork.OfflineMode = true;
             SceneManager.LoadScene("Level_1");
             Run(0.2f);
+            MapHandler.InitializeMap();
             Character me = GameStandIn.SpawnLocalCharacter(new Vector3(0f, 1f, 0f));
             Character bob = GameStandIn.SpawnRemoteCharacter(2, "Bob", new Vector3(2f, 1f, 0f));
-            MapHandler.InitializeMap();
             RunManager.Instance.StartRun();
             Run(0.2f);
             return (me, bob);

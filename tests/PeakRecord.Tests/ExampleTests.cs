@@ -22,6 +22,7 @@ namespace PeakRecord.Tests
                 string replay = RunPeakHost(root, "--peakrecord", file);
                 Assert.Contains("Replay status: 回放已结束", replay);
                 Assert.Contains("actor 2 Bob:", replay);
+                Assert.DoesNotContain("PhotonView does not exist", replay);
                 Assert.Contains("启动参数指定回放记录: " + file, Boot.ReadShared(Path.Combine(root, "BepInEx", "config", "PeakRecord", "logs", "PeakRecord.log")));
             }
             finally

@@ -39,6 +39,8 @@ namespace PeakRecord.Tests
             using var boot = new Boot();
             var (me, bob) = boot.EnterLevel();
             boot.Run(0.5f);
+            // The spawns are recorded too (the map initialises first); count what comes after them.
+            var (spawnRpcs, spawnEvents) = (PeakRecorder.Instance.Data.Rpcs.Count, PeakRecorder.Instance.Data.NetEvents.Count);
             PhotonView mine = me.GetComponent<PointPinger>().photonView;
             Vector3 point = new Vector3(1f, 2f, 3f);
             mine.RPC("ReceivePoint_Rpc", RpcTarget.All, point, Vector3.up);
@@ -57,24 +59,24 @@ namespace PeakRecord.Tests
             RunManager.Instance.EndGame();
             RecordData data = PeakRecorder.Instance.Data;
 
-            RpcRecord Rpc(byte target) => data.Rpcs.First(r => r.Target == target);
+            RpcRecord Rpc(byte target) => data.Rpcs.Skip(spawnRpcs).First(r => r.Target == target);
             Assert.Equal(("ReceivePoint_Rpc", 1, true), (Rpc(0).Method, Rpc(0).SenderActor, Rpc(0).Local));
             Assert.Equal("SyncInventoryRPC", Rpc(1).Method);
             Assert.Equal(("ReceivePoint_Rpc", 2), (Rpc(7).Method, Rpc(7).PlayerTargetActor));
             Assert.Equal((2, false, bob.photonView.ViewID), (Rpc(8).SenderActor, Rpc(8).Local, Rpc(8).ViewId));
 
-            int Count(byte code, byte origin) => data.NetEvents.Count(n => n.Code == code && n.Origin == origin);
+            int Count(byte code, byte origin) => data.NetEvents.Skip(spawnEvents).Count(n => n.Code == code && n.Origin == origin);
             Assert.Equal(3, Count(200, NetEventOrigin.Out) - data.Rpcs.Count(r => r.Method == "RPCEndGame"));
             Assert.Equal(1, Count(200, 2));
             Assert.Equal(2, data.NetEvents.Single(n => n.Code == 200 && n.Origin == NetEventOrigin.In).Sender);
-            Assert.Equal(3, Count(202, NetEventOrigin.Out));
+            Assert.Equal(1, Count(202, NetEventOrigin.Out));
             Assert.Equal(1, Count(204, NetEventOrigin.Out));
             Assert.Equal(0, Count(206, NetEventOrigin.Out));
             NetEventRecord observed = data.NetEvents.Single(n => n.Code == 201);
             Assert.Equal((NetEventOrigin.In, (sbyte)2), (observed.Origin, observed.Sender));
             Assert.Equal(bob.photonView.ViewID, ((object[])((object[])PunCodec.Deserialize(observed.Content))[2])[0]);
 
-            WorldSpawnRecord spawned = data.Spawns.Single(s => s.Kind == 2);
+            WorldSpawnRecord spawned = data.Spawns.Last(s => s.Kind == 2);
             Assert.Equal(("PlayerGhost", ghostView), (spawned.Name, spawned.ViewId));
             Assert.Equal(new object[] { 7 }, PunCodec.DeserializeArgs(spawned.InstantiationDataBlob));
             Assert.Contains(data.Spawns, s => s.Kind == 3 && s.Name == "PointPing" && s.Px == 1f && s.Pz == 3f);

@@ -51,8 +51,8 @@ namespace PeakRecord.Tests
                 PhotonNetwork.OfflineMode = true;
                 SceneManager.LoadScene("Level_1");
                 boot.Run(0.2f);
-                Character me = GameStandIn.SpawnLocalCharacter(new Vector3(0f, 1f, 0f));
                 MapHandler.InitializeMap();
+                Character me = GameStandIn.SpawnLocalCharacter(new Vector3(0f, 1f, 0f));
                 RunManager.Instance.StartRun();
                 for (int i = 0; i < 240; i++)
                 {
@@ -190,6 +190,19 @@ namespace PeakRecord.Tests
         }
 
         [Fact]
+        public void ReplayedAvatarHoldsThePickedUpItemUntilTheDrop()
+        {
+            Start(Duo);
+            ReplayEngine engine = ReplayFromMenu(Duo.Name);
+            RecordEvent pickup = engine.Data.Events.First(e => e.Type == RecordEventType.ItemPickedUp && e.Actor == 1);
+            RecordEvent drop = engine.Data.Events.First(e => e.Type == RecordEventType.ItemDropped && e.Actor == 1);
+            Assert.True(Play(() => engine.PlayheadMs >= (pickup.TimeMs + drop.TimeMs) / 2, 10f, Boot.Frame));
+            Item held = Avatar(engine, 1).Character.data.currentItem;
+            Assert.NotNull(held);
+            Assert.Equal(pickup.ItemId, held.itemID);
+        }
+
+        [Fact]
         public void NativeReplayRunsInAnOfflineRoomOfTheRecordedPlayers()
         {
             Start(Solo);
@@ -204,7 +217,7 @@ namespace PeakRecord.Tests
             Character avatar = Avatar(engine, 1).Character;
             Assert.True(Play(() => engine.Ended, 10f, Boot.Frame));
             // Recorded spawns, RPCs and observation streams went through the game's own handlers.
-            Assert.Equal(engine.Data.NetEvents.Count, NetReplay.EventInjected - injected);
+            Assert.Equal(engine.Data.NetEvents.Count(e => !e.Skip), NetReplay.EventInjected - injected);
             Assert.NotNull(PhotonView.Find(1003).GetComponent<Item>());
             Assert.True(UnityEngine.Object.FindObjectOfType<Campfire>().Lit);
             Assert.InRange(Hip(avatar).z - engine.Data.Tracks[0].Samples.Last().Position.z, -0.5f, 0.5f);
