@@ -87,9 +87,9 @@ namespace PeakRecord
                 Scroll(wheel * Mathf.Clamp(RecordSettings.MenuScrollSensitivity, 0.01f, 0.5f));
             // Keys use a fixed step of 0.35 of the normalized range.
             if (Input.GetKeyDown(KeyCode.PageUp))
-                Scroll(-0.35f);
-            if (Input.GetKeyDown(KeyCode.PageDown))
                 Scroll(0.35f);
+            if (Input.GetKeyDown(KeyCode.PageDown))
+                Scroll(-0.35f);
             if (Input.GetKeyDown(KeyCode.Home))
                 SetTop(1f);
             if (Input.GetKeyDown(KeyCode.End))

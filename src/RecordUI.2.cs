@@ -124,7 +124,7 @@ namespace PeakRecord
             }
 
             _pendingJumpMs = -1f;
-            JumpToTimelineMarker(target, label);
+            JumpToTimelineMarker(target, markerLabel);
         }
         private static void JumpToTimelineMarker(float timeMs, string label)
         {

@@ -678,6 +678,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
             double physicsMs = _pfFixedPhase / frames;
             double renderMs = _pfRenderFrames > 0 ? _pfRender / _pfRenderFrames : 0d;
             double avgFrameMs = _pfReal * 1000d / frames;
+            string sweepReport = PerfSweep.ReportAndReset(_pfFrames);
             if (avgFrameMs >= 33d || _pfWorstFrameMs >= 50f)
             {
                 string tag = "[帧体检·掉帧]";
@@ -696,7 +697,6 @@ public sealed partial class ReplayEngine : MonoBehaviour
                 {
                     Plugin.Log?.LogInfo(probeReport);
                 }
-                string sweepReport = PerfSweep.ReportAndReset(_pfFrames);
                 if (!string.IsNullOrEmpty(sweepReport))
                 {
                     Plugin.Log?.LogInfo(sweepReport);

@@ -313,6 +313,16 @@ namespace PeakRecord.Tests
             var boot = Start();
             OpenMenu(boot);
             Click("按键控制");
+            // PageUp scrolls the long list up (1 is the top), PageDown down, by a step of 0.35.
+            boot.Run(Boot.Frame);
+            ScrollRect scroll = Content.GetComponentInParent<ScrollRect>();
+            scroll.verticalNormalizedPosition = 0.5f;
+            StandInLoop.Press(KeyCode.PageUp);
+            boot.Run(Boot.Frame);
+            Assert.Equal(0.85f, scroll.verticalNormalizedPosition, 3);
+            StandInLoop.Press(KeyCode.PageDown);
+            boot.Run(Boot.Frame);
+            Assert.Equal(0.5f, scroll.verticalNormalizedPosition, 3);
             Button(Row("播放 / 暂停"), "改键").onClick.Invoke();
             Assert.Contains("请按下新按键… (Esc 取消)", Texts(Row("播放 / 暂停")));
             StandInLoop.Press(KeyCode.F6);

@@ -184,10 +184,12 @@ namespace PeakRecord.Tests
             Button campfire() => Strip("TimelineJump").GetComponentsInChildren<Button>(true)
                 .First(b => b.GetComponentInChildren<TMPro.TMP_Text>(true).text.Contains("篝火点燃"));
             float fire = markers.First(m => m.IsCampfire).TimeMs;
+            string label = campfire().GetComponentInChildren<TMPro.TMP_Text>(true).text;
             campfire().onClick.Invoke();
             Assert.Equal(engine.DurationMs * 0.5f, engine.PlayheadMs, 0);
             campfire().onClick.Invoke();
             Assert.Equal(fire, engine.PlayheadMs);
+            Assert.Equal("已跳转到 " + label + "。", Status);
         }
 
         [Fact]

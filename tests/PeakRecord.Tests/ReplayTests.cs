@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -307,6 +308,9 @@ namespace PeakRecord.Tests
             Play(() => false, 15.1f, 0.1f);
             Assert.Contains("[帧体检·掉帧] 回放 30", _boot.LogText);
             Assert.Contains("[帧体检·全量扫描] 每帧总耗时前 8", _boot.LogText);
+            // The sweep counts only this slow window's 160 frames: a method runs at most once per character.
+            string sweep = _boot.LogText.Substring(_boot.LogText.IndexOf("[帧体检·全量扫描]"));
+            Assert.All(Regex.Matches(sweep, @"调用 (\d+) 次"), m => Assert.InRange(int.Parse(m.Groups[1].Value), 1, 2 * 160));
             ExitByEscTwice();
             Assert.Contains("[性能扫描] 已摘掉", _boot.LogText);
             Assert.False(PerfSweep.Applied);
