@@ -1779,10 +1779,11 @@ namespace PeakRecord
             _lastItemId[actor] = curItem;
 
             int curUses = sample.ItemUses;
-            // ItemConsumed fires only when the use count falls. Its Value is the count left
-            // afterwards. Example: 3 uses before and 2 now writes Value 2.
+            // ItemConsumed fires only when the use count of the same held item (id and slot) falls.
+            // Its Value is the count left afterwards. Example: 3 uses before and 2 now writes Value 2.
             if (_lastItemUses.TryGetValue(actor, out int prevUses) && curUses >= 0 && prevUses >= 0
-                && curUses < prevUses && AllowEvent(actor, RecordEventType.ItemConsumed, 0.20f))
+                && curUses < prevUses && prevItem == curItem && prev.SelectedSlot == sample.SelectedSlot
+                && AllowEvent(actor, RecordEventType.ItemConsumed, 0.20f))
             {
                 RecordEvent e = NewEvent(RecordEventType.ItemConsumed, actor, c);
                 e.ItemId = curItem;

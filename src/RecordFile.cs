@@ -10,7 +10,7 @@ namespace PeakRecord
     public static class RecordFile
     {
         public const uint Magic = 0x43524B50;
-        public const byte FormatVersion = 22;
+        public const byte FormatVersion = 23;
 
         public const byte ChunkTrack = 1;
         public const byte ChunkEvents = 2;
@@ -587,9 +587,10 @@ namespace PeakRecord
                         w.WriteByte(a.Kind);
                         switch (a.Kind)
                         {
-                            case 0: case 6: case 8: case 9: w.WriteLong(a.Int); break;
+                            case 0: case 6: case 8: case 9: case 11: case 13: case 14: w.WriteLong(a.Int); break;
                             case 1: case 7: w.WriteFloat(a.Float); break;
                             case 2: w.WriteString(a.Text ?? ""); break;
+                            case 12: w.WriteLong(a.Int); w.WriteString(a.Text ?? ""); break;
                             case 3: w.WriteBool(a.Int != 0); break;
                             case 4: case 5: w.WriteFloat(a.X); w.WriteFloat(a.Y); w.WriteFloat(a.Z); w.WriteFloat(a.W); break;
                         }
@@ -622,28 +623,31 @@ namespace PeakRecord
                         e.ArgsBlob = r.ReadBytes();
                         int n = r.ReadByte();
                         e.Args = new RpcArg[n];
-                        for (int j = 0; j < n; j++) { ReadLegacyArg(r, ref e.Args[j]); }
+                        for (int j = 0; j < n; j++) { ReadLegacyArg(r, ref e.Args[j], version); }
                         list.Add(e);
                         continue;
                     }
                     e.Method = r.ReadString();
                     int n2 = r.ReadByte();
                     e.Args = new RpcArg[n2];
-                    for (int j = 0; j < n2; j++) { ReadLegacyArg(r, ref e.Args[j]); }
+                    for (int j = 0; j < n2; j++) { ReadLegacyArg(r, ref e.Args[j], version); }
                     list.Add(e);
                 }
             }
             return list;
         }
 
-        private static void ReadLegacyArg(RecReader r, ref RpcArg arg)
+        private static void ReadLegacyArg(RecReader r, ref RpcArg arg, byte version)
         {
             arg.Kind = r.ReadByte();
+            // Before v23 kinds 11-14 were written without their values.
+            if (arg.Kind > 10 && version < 23) return;
             switch (arg.Kind)
             {
-                case 0: case 6: case 8: case 9: arg.Int = r.ReadLong(); break;
+                case 0: case 6: case 8: case 9: case 11: case 13: case 14: arg.Int = r.ReadLong(); break;
                 case 1: case 7: arg.Float = r.ReadFloat(); break;
                 case 2: arg.Text = r.ReadString(); break;
+                case 12: arg.Int = r.ReadLong(); arg.Text = r.ReadString(); break;
                 case 3: arg.Int = r.ReadBool() ? 1 : 0; break;
                 case 4: case 5: arg.X = r.ReadFloat(); arg.Y = r.ReadFloat(); arg.Z = r.ReadFloat(); arg.W = r.ReadFloat(); break;
             }

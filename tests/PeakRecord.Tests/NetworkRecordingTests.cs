@@ -82,6 +82,31 @@ namespace PeakRecord.Tests
             Assert.Contains(data.Spawns, s => s.Kind == 3 && s.Name == "PointPing" && s.Px == 1f && s.Pz == 3f);
         }
 
+        [Fact]
+        public void RpcArgumentsOutsideTheCodecKeepTheirValuesInTheFileAndOlderFilesStillLoad()
+        {
+            using var boot = new Boot();
+            var (me, bob) = boot.EnterLevel();
+            GroundItem(GameStandIn.AppleItemID).Interact(me);
+            boot.Run(0.3f);
+            Item apple = me.data.currentItem;
+            me.photonView.RPC("RPCA_Args", RpcTarget.Others, bob.photonView, apple, BackpackSlot.BackpackType.Fannypack, bob);
+            RunManager.Instance.EndGame();
+            string file = null;
+            Assert.True(boot.RunUntil(() => (file = Directory.GetFiles(RecordPack.DefaultExportDirectory(), "*.peakrec").FirstOrDefault()) != null, 10f));
+            RpcArg[] args = RecordPack.LoadAny(file, "", out _).Rpcs.Single(r => r.Method == "RPCA_Args").Args;
+            Assert.Equal(new[] { (11, (long)bob.photonView.ViewID, ""), (12, apple.itemID, apple.data.guid.ToString()), (13, 2L, ""), (14, 2L, "") },
+                args.Select(a => ((int)a.Kind, a.Int, a.Text ?? "")));
+
+            // Version 22 wrote only the kind byte of these arguments, as it does for null (kind 10).
+            var old = new RecordData();
+            old.Rpcs.Add(new RpcRecord { Method = "RPCA_Args", Args = Enumerable.Repeat(new RpcArg { Kind = 10 }, 4).ToArray() });
+            byte[] bytes = RecordFile.Serialize(old);
+            bytes[4] = 22;
+            for (int k = 0; k < 4; k++) bytes[bytes.Length - 4 + k] = (byte)(11 + k);
+            Assert.Equal(new byte[] { 11, 12, 13, 14 }, RecordFile.Deserialize(bytes).Rpcs.Single().Args.Select(a => a.Kind));
+        }
+
         static readonly List<(byte code, Hashtable content, RaiseEventOptions options)> Sent = new List<(byte, Hashtable, RaiseEventOptions)>();
 
         static void CaptureSend(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions)

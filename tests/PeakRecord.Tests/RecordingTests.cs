@@ -124,6 +124,9 @@ namespace PeakRecord.Tests
             boot.Run(0.5f);
             GroundItem(GameStandIn.AppleItemID).Interact(me);
             boot.Run(0.3f);
+            GroundItem(GameStandIn.BackpackItemID).Interact(me);
+            boot.Run(0.3f);
+            me.refs.items.EquipSlot(0);
             Campfire fire = UnityEngine.Object.FindObjectOfType<Campfire>();
             fire.photonView.RPC("Light_Rpc", RpcTarget.All);
             GameStandIn.MoveCharacter(me, fire.transform.position + new Vector3(0f, 1f, -1.5f));
@@ -139,6 +142,8 @@ namespace PeakRecord.Tests
             me.photonView.RPC("DropItemRpc", RpcTarget.All, 0.8f, me.refs.items.currentSelectedSlot.Value, me.Center);
             boot.Run(0.3f);
             GroundItem(GameStandIn.RemedyItemID).Interact(bob);
+            boot.Run(0.3f);
+            bob.data.currentItem.Consume();
             boot.Run(0.3f);
             bob.photonView.RPC("DropItemRpc", RpcTarget.All, 0f, bob.refs.items.currentSelectedSlot.Value, bob.Center);
             boot.Run(0.3f);
@@ -164,7 +169,6 @@ namespace PeakRecord.Tests
             Has(RecordEventType.ItemPickedUp, 1, apple);
             Has(RecordEventType.ItemEquipped, 1, apple);
             Has(RecordEventType.ItemCooked, 1, apple);
-            Has(RecordEventType.ItemConsumed, 1, apple);
             Has(RecordEventType.LuggageOpened, -1);
             Has(RecordEventType.ItemPickedUp, 1, remedy);
             Has(RecordEventType.ItemThrown, 1, remedy);
@@ -178,6 +182,8 @@ namespace PeakRecord.Tests
             Has(RecordEventType.WokeUp, 2);
             Has(RecordEventType.VoiceStart, 2);
             Has(RecordEventType.VoiceStop, 2);
+            // Switching away from or dropping an item with uses is no consume; real uses keep the uses left.
+            Assert.Equal(new[] { (1, apple, 0), (2, remedy, 1) }, Events(data, RecordEventType.ItemConsumed).Select(e => ((int)e.Actor, e.ItemId, (int)e.Value)));
             Assert.Equal(80, Events(data, RecordEventType.ItemThrown).Single().Value);
             Assert.Equal(1, Events(data, RecordEventType.ItemCooked).Single().Value);
             Assert.Equal("Luggage", Events(data, RecordEventType.LuggageOpened).Single().Text);
