@@ -213,20 +213,22 @@ namespace PeakRecord
         }
 
         /// <summary>
-        /// 把几份记录合成一份: 清单、名单取最早开始的那份, 同一 actor 的轨迹接在一起,
-        /// 其余列表合并后按时间排序。源记录里的轨迹对象会被并入结果, 合并后不要再单独使用源记录。
+        /// 把几份记录合成一份: 清单、名单取最早开始的那份, 后来的记录按开始时间之差挪到它的时间轴上,
+        /// 同一 actor 的轨迹接在一起, 其余列表合并后按时间排序。
+        /// 源记录会被改动(时间平移, 轨迹对象并入结果), 合并后不要再单独使用源记录。
         /// </summary>
         public static RecordData Merge(List<RecordData> sources)
         {
             var merged = new RecordData();
-            var list = (sources ?? new List<RecordData>()).Where(d => d != null)
-                .OrderBy(d => d.Manifest != null ? d.Manifest.startUnixMs : 0L).ToList();
+            Func<RecordData, long> start = d => d.Manifest != null ? d.Manifest.startUnixMs : 0L;
+            var list = (sources ?? new List<RecordData>()).Where(d => d != null).OrderBy(start).ToList();
             if (list.Count == 0) return merged;
             merged.Manifest = (list[0].Manifest ?? new RecordManifest()).Clone();
             merged.Roster = list[0].Roster;
             merged.StatusCaps = list[0].StatusCaps;
             foreach (var d in list)
             {
+                Shift(d, (int)(start(d) - start(list[0])));
                 foreach (var track in d.Tracks)
                 {
                     var existing = merged.Tracks.Find(t => t.Actor == track.Actor);
@@ -277,6 +279,26 @@ namespace PeakRecord
             m.frameCount = merged.SampleCount;
             m.players = BuildPlayerList(merged);
             return merged;
+        }
+
+        // 记录里所有相对开始的时刻都加上 ms
+        private static void Shift(RecordData d, int ms)
+        {
+            if (ms == 0) return;
+            foreach (var track in d.Tracks)
+                for (int i = 0; i < track.Samples.Count; i++) { var s = track.Samples[i]; s.TimeMs += ms; track.Samples[i] = s; }
+            for (int i = 0; i < d.Digests.Count; i++) { var g = d.Digests[i]; g.TimeMs += ms; d.Digests[i] = g; }
+            foreach (var e in d.Events) e.TimeMs += ms;
+            foreach (var s in d.ItemSnapshots) s.TimeMs += ms;
+            foreach (var v in d.Voice) { v.StartMs += ms; v.EndMs += ms; }
+            foreach (var s in d.Spawns) { s.TimeMs += ms; if (s.Removed) s.RemovedTimeMs += ms; }
+            foreach (var s in d.Inventories) s.TimeMs += ms;
+            foreach (var s in d.Skeletons) s.TimeMs += ms;
+            foreach (var r in d.Rpcs) r.TimeMs += ms;
+            foreach (var s in d.Syncs) s.TimeMs += ms;
+            foreach (var e in d.NetEvents) e.TimeMs += ms;
+            foreach (var l in d.Lines) l.TimeMs += ms;
+            foreach (var v in d.Visuals) v.TimeMs += ms;
         }
 
         /// <summary>

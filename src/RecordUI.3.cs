@@ -51,6 +51,7 @@ public static partial class RecordUI
             SetStatus("已刷新文件列表。");
             RebuildWindow();
         });
+        AddActionRow(string.Empty, Loc.T("Merge All Files"), () => MergeAll());
         AddToggleRow("同时显示未完成的录制(.part)", _showUnfinished, value =>
         {
             _showUnfinished = value;

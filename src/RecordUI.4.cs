@@ -784,7 +784,7 @@ namespace PeakRecord
                 RecordData data = RecordPack.LoadAny(files[i], password, out error);
                 if (data == null)
                 {
-                    failed.Append("\n").Append(Path.GetFileName(files[i])).Append(": ").Append(error);
+                    failed.Append(" ").Append(Path.GetFileName(files[i])).Append(": ").Append(error);
                     continue;
                 }
 
@@ -802,7 +802,7 @@ namespace PeakRecord
             // The merged result is written as a new file and the source files are kept. The value
             // stored here is Export's status text, not a path.
             string path = Export(RecordPack.Merge(loaded));
-            string message = string.Format("合并 {0} 个文件完成。\n{1}", loaded.Count, path);
+            string message = string.Format("合并 {0} 个文件完成。 {1}", loaded.Count, path);
             if (failed.Length > 0)
             {
                 message += "\n以下文件读取失败:" + failed;

@@ -162,7 +162,7 @@ namespace PeakRecord.Tests
             var times = merged.Tracks[0].Samples.Select(s => s.TimeMs).ToList();
             Assert.Equal(60, times.Count);
             Assert.Equal(times.OrderBy(t => t), times);
-            Assert.Equal(new[] { 100, 500, 900, 900 }, merged.Events.Select(e => e.TimeMs));
+            Assert.Equal(new[] { 500, 900, 1100, 1900 }, merged.Events.Select(e => e.TimeMs));
             Assert.Equal(new[] { "1:Ann", "2:Bo" }, merged.Manifest.players);
             Assert.Equal(b.Manifest.startUnixMs, merged.Manifest.startUnixMs);
         }

@@ -191,6 +191,39 @@ namespace PeakRecord.Tests
         }
 
         [Fact]
+        public void FilesTabMergesClimbsOnOneClockAndNamesAnUnreadableFile()
+        {
+            // Replayed from the recorded samples (native replay off), which both climbs carry.
+            Start(Duo, ",\"nativeReplay\":false");
+            string dir = RecordPack.DefaultExportDirectory(), solo = Path.Combine(dir, Solo.Name);
+            RecordManifest duo = RecordPack.ReadManifestAny(Path.Combine(dir, Duo.Name));
+            // The stand-ins run ahead of the wall clock: the solo climb is stamped as started 2 s after the duo's end.
+            File.WriteAllBytes(solo, Solo.Bytes);
+            RecordData data = RecordPack.LoadAny(solo, "", out _);
+            data.Manifest.startUnixMs = duo.startUnixMs + duo.durationMs + 2000;
+            RecordPack.Save(solo, data, "", PackCompressionAlgorithm.Deflate, PackCompressionMode.Fastest, false);
+            File.WriteAllText(Path.Combine(dir, "notes.peakrec"), "not a recording");
+
+            OpenMenu(_boot);
+            Click("文件");
+            Click("Merge All Files");
+            Assert.Matches("^合并 2 个文件完成。 已导出: .+\n以下文件读取失败: notes.peakrec: ", Status);
+            Click("Replay Selected File");
+            Assert.True(_boot.RunUntil(() => ReplayEngine.Instance != null && ReplayEngine.Instance.Active, 10f), _boot.LogText);
+            ReplayEngine engine = ReplayEngine.Instance;
+            Assert.True(engine.Data.Manifest.merged);
+
+            // The duo's walk, then the solo climb from its offset on.
+            Assert.True(Play(() => engine.PlayheadMs >= 50000f, 60f));
+            Assert.InRange(Hip(Avatar(engine, 1).Character).z - engine.PlayheadMs / 1000f, 4.5f, 5.5f);
+            Assert.InRange(Hip(Avatar(engine, 2).Character).z - engine.PlayheadMs / 1000f, 2f, 3f);
+            Assert.True(Play(() => engine.PlayheadMs >= duo.durationMs + 4000, 60f));
+            Vector3 me = Hip(Avatar(engine, 1).Character);
+            Assert.InRange(me.x, -0.5f, 0.5f);
+            Assert.InRange(me.z - (engine.PlayheadMs - duo.durationMs - 2000) * 0.003f, -0.5f, 0.5f);
+        }
+
+        [Fact]
         public void ReplayedAvatarHoldsThePickedUpItemUntilTheDrop()
         {
             Start(Duo);
