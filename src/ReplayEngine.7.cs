@@ -711,9 +711,10 @@ public sealed partial class ReplayEngine : MonoBehaviour
         try
         {
             var engine = Instance;
-            // This is a no-op when no replay is active. Ended stays set, so the next TogglePlay
+            // This is a no-op when no replay is active, or when the replay goes on past this run's
+            // end (a merged file's later recording). Ended stays set, so the next TogglePlay
             // restarts from the beginning.
-            if (engine == null || !engine.Active) return;
+            if (engine == null || !engine.Active || engine.PlayheadMs < engine.DurationMs - 500f) return;
             engine.Ended = true;
             engine.Playing = false;
             engine.ApplyPauseState();

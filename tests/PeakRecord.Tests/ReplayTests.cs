@@ -193,15 +193,13 @@ namespace PeakRecord.Tests
         [Fact]
         public void FilesTabMergesClimbsOnOneClockAndNamesAnUnreadableFile()
         {
-            // Replayed from the recorded samples (native replay off), which both climbs carry.
-            Start(Duo, ",\"nativeReplay\":false");
-            string dir = RecordPack.DefaultExportDirectory(), solo = Path.Combine(dir, Solo.Name);
-            RecordManifest duo = RecordPack.ReadManifestAny(Path.Combine(dir, Duo.Name));
-            // The stand-ins run ahead of the wall clock: the solo climb is stamped as started 2 s after the duo's end.
-            File.WriteAllBytes(solo, Solo.Bytes);
-            RecordData data = RecordPack.LoadAny(solo, "", out _);
-            data.Manifest.startUnixMs = duo.startUnixMs + duo.durationMs + 2000;
-            RecordPack.Save(solo, data, "", PackCompressionAlgorithm.Deflate, PackCompressionMode.Fastest, false);
+            Start(Duo);
+            string dir = RecordPack.DefaultExportDirectory(), next = Path.Combine(dir, "next.peakrec");
+            // The stand-ins run ahead of the wall clock: the next climb is stamped as started 2 s after this one's end.
+            RecordData data = RecordPack.LoadAny(Path.Combine(dir, Duo.Name), "", out _);
+            int offset = data.DurationMs + 2000;
+            data.Manifest.startUnixMs += offset;
+            RecordPack.Save(next, data, "", PackCompressionAlgorithm.Deflate, PackCompressionMode.Fastest, false);
             File.WriteAllText(Path.Combine(dir, "notes.peakrec"), "not a recording");
 
             OpenMenu(_boot);
@@ -213,14 +211,16 @@ namespace PeakRecord.Tests
             ReplayEngine engine = ReplayEngine.Instance;
             Assert.True(engine.Data.Manifest.merged);
 
-            // The duo's walk, then the solo climb from its offset on.
-            Assert.True(Play(() => engine.PlayheadMs >= 50000f, 60f));
-            Assert.InRange(Hip(Avatar(engine, 1).Character).z - engine.PlayheadMs / 1000f, 4.5f, 5.5f);
-            Assert.InRange(Hip(Avatar(engine, 2).Character).z - engine.PlayheadMs / 1000f, 2f, 3f);
-            Assert.True(Play(() => engine.PlayheadMs >= duo.durationMs + 4000, 60f));
-            Vector3 me = Hip(Avatar(engine, 1).Character);
-            Assert.InRange(me.x, -0.5f, 0.5f);
-            Assert.InRange(me.z - (engine.PlayheadMs - duo.durationMs - 2000) * 0.003f, -0.5f, 0.5f);
+            // The first climb's walk, then past its run's end the second's walk from its offset on.
+            foreach (int at in new[] { 50000, offset + 50000 })
+            {
+                Assert.True(Play(() => engine.PlayheadMs >= at, 120f));
+                float walked = (engine.PlayheadMs - at + 50000) / 1000f;
+                Assert.InRange(Hip(Avatar(engine, 1).Character).z - walked, 4.5f, 5.5f);
+                Assert.InRange(Hip(Avatar(engine, 2).Character).z - walked, 2f, 3f);
+            }
+            Assert.True(Play(() => engine.Ended, 60f));
+            Assert.Equal(offset + data.DurationMs, engine.PlayheadMs, 0);
         }
 
         [Fact]
