@@ -410,7 +410,7 @@ namespace PeakRecord
             else
             {
                 // 第一人称/鬼魂跟随: 目标丢失就重选, 滚轮调第三人称距离
-                if (Watched == null || Watched.gameObject == null) SelectWatch(0);
+                if (Watched == null || Watched.gameObject == null) EnsureWatchTarget();
                 if (Mode == ViewMode.Ghost && !ReplayView.IsInputBlocked && !ReplayHud.IsAdjustModeActive && !RecordUI.IsEditingText)
                     HandleSpectateZoom();
             }

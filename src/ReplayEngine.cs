@@ -237,7 +237,7 @@ namespace PeakRecord
             RestoreLoadingState();
             CloseNativePauseMenu();
             try { ReplayView.Destroy(keepView); } catch {}
-            try { if (Instance != null) Instance.StopReplay(); } catch {}
+            try { if (Instance != null) Instance.StopReplay(keepView); } catch {}
             // Skipped during a restart so the next replay inherits the room instead of being
             // dropped back to online mode.
             try { if (!_restartInProgress) NetReplay.RestoreOnlineMode(); } catch {}
@@ -558,6 +558,8 @@ namespace PeakRecord
                 wasPlaying = _restorePlaying;
                 _restorePlayState = false;
             }
+            // A restart with nothing to catch up (a target near 0) has reached its target already.
+            if (!_catchingUp && _seekUiInProgress) SetSeekUiComplete(!wasPlaying);
 
             Speed = RecordSettings.ReplaySpeedValue;
             PeakRecorder.ReplayActive = true;
@@ -630,7 +632,7 @@ namespace PeakRecord
                 ClampFreeCamToHostAtPlayhead();
         }
 
-        public void StopReplay()
+        public void StopReplay(bool keepView = false)
         {
             Active = false;
             Playing = false;
@@ -660,7 +662,7 @@ namespace PeakRecord
                 Cursor.visible = true;
             }
             catch { }
-            try { ReplayView.Destroy(false); } catch { }
+            try { ReplayView.Destroy(keepView); } catch { }
             Plugin.Log?.LogInfo(string.Format("回放退出清理: 销毁 {0} 个自建对象(替身/轨迹线/世界物体)。", destroyed));
 
             try { NetReplay.LogDiagnostics(); }

@@ -37,6 +37,12 @@ namespace PeakRecord
             if (_done) { }
         }
 
+        private void OnDestroy()
+        {
+            // A replay that was cancelled before its engine began leaves no engine to clear the flag.
+            if (!_done) PeakRecorder.ReplayActive = false;
+        }
+
         private IEnumerator Routine()
         {
             bool sceneLoadDone = false;

@@ -133,14 +133,32 @@ namespace PeakRecord.Tests
             Assert.True(Play(() => engine.Ended, 100f));
             Assert.True(Object.FindObjectOfType<Campfire>().Lit);
 
+            Key(KeyCode.V);
+            Key(KeyCode.RightBracket);
             Key(KeyCode.Home);
             Assert.Contains("11 条不可逆事件", engine.StateMismatchHint);
             Key(KeyCode.F5);
-            Assert.True(_boot.RunUntil(() => ReplayEngine.Instance != null && ReplayEngine.Instance != engine && ReplayEngine.Instance.Active, 10f));
-            engine = ReplayEngine.Instance;
+            engine = Reloaded(engine);
             Assert.Equal(0f, engine.PlayheadMs);
             Assert.False(engine.Playing);
             Assert.False(Object.FindObjectOfType<Campfire>().Lit);
+            // The reload keeps the chosen view.
+            Assert.Equal((ReplayCameraController.ViewMode.FirstPerson, 2), (ReplayCameraController.Mode, ReplayCameraController.WatchedActor));
+
+            // P at the end replays from the start; its seek completes too.
+            Key(KeyCode.P);
+            Assert.True(Play(() => engine.Ended, 100f));
+            Key(KeyCode.P);
+            engine = Reloaded(engine);
+            Assert.True(engine.Playing);
+        }
+
+        /// <summary>The restarted engine, and its seek overlay gone within a few seconds.</summary>
+        ReplayEngine Reloaded(ReplayEngine old)
+        {
+            Assert.True(_boot.RunUntil(() => ReplayEngine.Instance != null && ReplayEngine.Instance != old && ReplayEngine.Instance.Active, 10f));
+            Assert.True(_boot.RunUntil(() => !ReplayEngine.Instance.SeekInProgress, 3f), ReplayEngine.Instance.SeekStatusText);
+            return ReplayEngine.Instance;
         }
 
         static Transform Strip(string row) => Window.GetComponentsInChildren<Transform>(true).First(t => t.name == row);

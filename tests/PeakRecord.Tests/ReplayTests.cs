@@ -119,13 +119,18 @@ namespace PeakRecord.Tests
         /// <summary>Menu → Files → the file's row → Replay, then frames until the engine plays.</summary>
         protected ReplayEngine ReplayFromMenu(string name)
         {
+            ClickReplay(name);
+            Assert.True(_boot.RunUntil(() => ReplayEngine.Instance != null && ReplayEngine.Instance.Active, 10f), _boot.LogText);
+            return ReplayEngine.Instance;
+        }
+
+        protected void ClickReplay(string name)
+        {
             OpenMenu(_boot);
             Click("文件");
             Window.GetComponentsInChildren<UnityEngine.UI.Button>(true)
                 .First(b => b.GetComponentInChildren<TMPro.TMP_Text>(true).text.Contains(name)).onClick.Invoke();
             Click("Replay Selected File");
-            Assert.True(_boot.RunUntil(() => ReplayEngine.Instance != null && ReplayEngine.Instance.Active, 10f), _boot.LogText);
-            return ReplayEngine.Instance;
         }
 
         /// <summary>Runs frames of dt seconds until the condition holds (false at the cap).</summary>
@@ -261,6 +266,26 @@ namespace PeakRecord.Tests
             Assert.Equal("Title", SceneManager.GetActiveScene().name);
             Assert.Null(ReplayEngine.Instance);
             Assert.False(PhotonNetwork.OfflineMode);
+        }
+
+        [Fact]
+        public void ReplayRefusedInAnOnlineRoomLeavesTheNextClimbRecorded()
+        {
+            Start(Duo);
+            PhotonNetwork.ConnectUsingSettings();
+            PhotonNetwork.CreateRoom("climb");
+            ClickReplay(Duo.Name);
+            _boot.Run(1f);
+            Assert.Contains("本次回放已取消", _boot.LogText);
+            Assert.Null(ReplayEngine.Instance);
+
+            // After leaving the room the next climb spawns the local character and is recorded.
+            PhotonNetwork.Disconnect();
+            var (me, _) = _boot.EnterLevel();
+            Assert.NotNull(me);
+            Assert.True(PeakRecorder.Instance.IsRecording);
+            RunManager.Instance.EndGame();
+            Assert.True(_boot.RunUntil(() => Directory.GetFiles(RecordPack.DefaultExportDirectory(), "*.peakrec").Length == 2, 10f));
         }
 
         [Fact]
