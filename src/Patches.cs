@@ -85,8 +85,8 @@ namespace PeakRecord
     [HarmonyPatch(typeof(Backpack), "RPCAddItemToBackpack")]
     internal static class Patch_BackpackStore
     {
-        [HarmonyPostfix]
-        private static void Postfix(PhotonView playerView, byte slotID, byte backpackSlotID)
+        [HarmonyPrefix]
+        private static void Prefix(PhotonView playerView, byte slotID, byte backpackSlotID)
         {
             BackpackStoreRecorder.Record(playerView, slotID, backpackSlotID);
         }
@@ -95,8 +95,8 @@ namespace PeakRecord
     [HarmonyPatch(typeof(CharacterBackpackHandler), "RPCAddItemToCharacterBackpack")]
     internal static class Patch_BackpackStoreHandler
     {
-        [HarmonyPostfix]
-        private static void Postfix(PhotonView playerView, byte inventorySlotID, byte backpackSlotID)
+        [HarmonyPrefix]
+        private static void Prefix(PhotonView playerView, byte inventorySlotID, byte backpackSlotID)
         {
             BackpackStoreRecorder.Record(playerView, inventorySlotID, backpackSlotID);
         }
@@ -119,7 +119,7 @@ namespace PeakRecord
                 Player player = playerView.GetComponent<Player>();
                 if (player == null) return;
                 ItemSlot slot = player.GetItemSlot(slotID);
-                // The slot is read after the RPC has run, and an empty or prefab-less slot gives
+                // The slot is read before the RPC has run, and an empty or prefab-less slot gives
                 // no event.
                 if (slot == null || slot.IsEmpty() || slot.prefab == null) return;
 
