@@ -52,7 +52,7 @@ namespace PeakRecord
                 for (int t = 0; t < types.Length; t++)
                 {
                     var type = types[t];
-                    if (type == null || type.IsAbstract || !typeof(UnityEngine.MonoBehaviour).IsAssignableFrom(type)) continue;
+                    if (type == null || !typeof(UnityEngine.MonoBehaviour).IsAssignableFrom(type)) continue;
                     MethodInfo[] methods;
                     // DeclaredOnly means an inherited Update is patched once, on the type that
                     // declares it.
