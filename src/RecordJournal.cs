@@ -148,6 +148,7 @@ namespace PeakRecord {
             // The writer is drained before the path is cleared, for the same reason as in
             // Complete.
             WaitWriter();
+            lock (QueueLock) Pending.Clear();
             var path = CurrentPath;
             CurrentPath = "";
             _timer = 0f;
@@ -431,17 +432,20 @@ namespace PeakRecord {
             while (true) {
                 RecordData delta = null;
                 lock (QueueLock) {
-                    if (Pending.Count > 0) { delta = Pending.Dequeue(); }
+                    if (Pending.Count > 0) { delta = Pending.Peek(); }
                     else { _writerActive = false; break; }
                 }
                 try {
                     var sw = Stopwatch.GetTimestamp();
                     WriteBatch(delta, append: true);
+                    lock (QueueLock) { if (Pending.Count > 0) Pending.Dequeue(); }
                     LastWriteMsSpent = (long)((Stopwatch.GetTimestamp() - sw) * 1000.0 / Stopwatch.Frequency);
                 } catch (Exception ex) {
-                    // A failed batch is dropped and the loop moves on. Only the first failure is
-                    // logged.
+                    // A failed batch stays at the head of the queue and is retried by the next
+                    // writer run. Only the first failure is logged.
                     WarnOnce("录制实时 journal 后台写入失败: " + ex.Message);
+                    lock (QueueLock) _writerActive = false;
+                    break;
                 }
             }
         }
@@ -462,18 +466,28 @@ namespace PeakRecord {
             var path = CurrentPath;
             if (string.IsNullOrEmpty(path)) return;
             var bytes = RecordFile.Serialize(delta);
-            // Create truncates any existing file, which is only done for the first batch.
-            using (var fs = new FileStream(path, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read))
-            using (var writer = new BinaryWriter(fs)) {
-                if (!append) { writer.Write(JournalMagic); writer.Write(JournalVersion); }
-                // Each frame is an Int32 length followed by the payload, which is exactly what
-                // both loaders walk.
-                writer.Write(bytes.Length);
-                writer.Write(bytes);
-                writer.Flush();
-                // Flush(false) hands the data to the OS without forcing it to the device. The
-                // forced flush happens only in FlushToDisk.
-                fs.Flush(false);
+            long start = -1;
+            try {
+                // Create truncates any existing file, which is only done for the first batch.
+                using (var fs = new FileStream(path, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read))
+                using (var writer = new BinaryWriter(fs)) {
+                    if (append) start = fs.Length;
+                    if (!append) { writer.Write(JournalMagic); writer.Write(JournalVersion); }
+                    // Each frame is an Int32 length followed by the payload, which is exactly what
+                    // both loaders walk.
+                    writer.Write(bytes.Length);
+                    writer.Write(bytes);
+                    writer.Flush();
+                    // Flush(false) hands the data to the OS without forcing it to the device. The
+                    // forced flush happens only in FlushToDisk.
+                    fs.Flush(false);
+                }
+            } catch {
+                if (start >= 0) {
+                    try { using (var tfs = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.Read)) tfs.SetLength(start); }
+                    catch { }
+                }
+                throw;
             }
             WriteCount++;
             LastWriteMs = delta.Manifest != null ? delta.Manifest.durationMs : 0;

@@ -59,6 +59,18 @@ namespace PeakRecord.Tests
             }
             Assert.True(data.Tracks.Single(t => t.Actor == 1).IsLocalOwner);
             Assert.Equal("Bob", data.Tracks.Single(t => t.Actor == 2).PlayerName);
+
+            // An autosave that finds the journal held by another program is written with the next one.
+            using (new FileStream(journal, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Walk(boot, 2f, me, bob);
+                Assert.True(WaitFor(() => boot.LogText.Contains("录制实时 journal 后台写入失败")));
+            }
+            long held = new FileInfo(journal).Length;
+            Walk(boot, 2f, me, bob);
+            Assert.True(WaitFor(() => new FileInfo(journal).Length > held));
+            int[] saved = RecordPack.LoadAny(journal, null, out _).Tracks.Single(t => t.Actor == 1).Samples.Select(x => x.TimeMs).ToArray();
+            Assert.All(saved.Zip(saved.Skip(1), (a, b) => b - a), gap => Assert.InRange(gap, 1, 100));
         }
 
         [Fact]
