@@ -647,6 +647,12 @@ namespace PeakRecord
             if (_bundle != null && string.Equals(_bundlePath, cachePath, StringComparison.OrdinalIgnoreCase))
                 return _bundle;
             Stopwatch watch = Stopwatch.StartNew();
+            if (_bundle != null)
+            {
+                _bundle.Unload(false);
+                _bundle = null;
+                _bundlePath = "";
+            }
             AssetBundle bundle = AssetBundle.LoadFromFile(cachePath);
             if (bundle == null)
             {

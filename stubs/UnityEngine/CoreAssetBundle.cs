@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.AssetBundle and Display. A stand-in asset bundle file is a text file that
 // lists the scene paths it holds, one per line (e.g. "Assets/Scenes/Level_3.unity"); it holds no
-// other assets. A bundle stays loaded (GetAllLoadedAssetBundles) until the stand-in is reset.
+// other assets. A bundle stays loaded (GetAllLoadedAssetBundles) until it is unloaded or the stand-in is
+// reset.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +38,11 @@ namespace UnityEngine
         public string[] GetAllScenePaths() => (string[])m_ScenePaths.Clone();
 
         public T[] LoadAllAssets<T>() where T : Object => new T[0];
+
+        public void Unload(bool unloadAllLoadedObjects)
+        {
+            s_Loaded.Remove(this);
+        }
 
         internal static void Reset()
         {
