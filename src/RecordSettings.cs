@@ -447,7 +447,9 @@ public static class RecordSettings
                     // their fallback.
                     if (prop.Value == null || prop.Value.Type is JTokenType.Object or JTokenType.Array)
                         continue;
-                    Apply(prop.Key, prop.Value.ToString());
+                    Apply(prop.Key, prop.Value is JValue jv
+                        ? Convert.ToString(jv.Value, CultureInfo.InvariantCulture)
+                        : prop.Value.ToString());
                 }
 
                 loadedJson = true;

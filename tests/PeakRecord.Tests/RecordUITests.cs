@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -168,6 +169,17 @@ namespace PeakRecord.Tests
             Assert.Equal("s3cret", (string)SettingsJson()["password"]);
             Assert.Equal("s3cret", ValueOf(Row("打包密码 (留空则不加密)")));
             Assert.Equal("Change applied.", Status);
+
+            // A start where the decimal separator is a comma reads a fraction back from settings.json.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                boot.Dispose();
+                _boot = BootWith("{\"replaySpeed\":0.5}");
+                Assert.Equal(0.5f, RecordSettings.ReplaySpeedValue);
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]
