@@ -401,7 +401,7 @@ namespace PeakRecord
                 }
                 try
                 {
-                    if (Character.localCharacter == _localStandIn)
+                    if (_localStandInOwned && Character.localCharacter == _localStandIn)
                         Character.localCharacter = null;
                 }
                 catch { }
@@ -545,7 +545,12 @@ namespace PeakRecord
                     ApplyRosterUserId(actor);
                     try
                     {
-                        GameObject fp = Instantiate(src);
+                        GameObject holder = new GameObject("PeakRecord_FakePlayerHolder");
+                        holder.SetActive(false);
+                        GameObject fp = Instantiate(src, holder.transform);
+                        fp.SetActive(false);
+                        fp.transform.SetParent(null, true);
+                        Destroy(holder);
                         // The clone stays inactive while its name, marker, ViewID and owner are
                         // set, and is activated only once they are final.
                         fp.SetActive(false);
