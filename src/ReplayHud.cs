@@ -1076,7 +1076,12 @@ namespace PeakRecord
         {
             RecordData data = engine.Data;
             if (data == null) return;
-            // Each event is pushed to the feed once, when the playhead reaches it. The loop stops
+            while (_lastShownEvent > 0 &&
+                data.Events[_lastShownEvent - 1].TimeMs > (int)engine.PlayheadMs)
+            {
+                _lastShownEvent--;
+            }
+            // Each event is pushed to the feed when the playhead reaches it. The loop stops
             // at the first event later than the playhead, so it relies on Events being in time
             // order. The playhead is truncated to whole milliseconds.
             while (_lastShownEvent < data.Events.Count &&

@@ -98,6 +98,11 @@ namespace PeakRecord.Tests
             Assert.Equal(at, engine.PlayheadMs);
             Key(KeyCode.Home);
             Assert.Equal(0f, engine.PlayheadMs);
+            // Played again after the rewind, the first event comes back into the event feed.
+            RecordEvent ev = engine.Data.Events.First(e => e.TimeMs > 0);
+            Key(KeyCode.P);
+            Assert.True(Play(() => engine.PlayheadMs > ev.TimeMs, 10f, Boot.Frame));
+            Assert.Contains(ReplayCameraController.Feed, line => line.EndsWith(ev.Describe()));
         }
 
         [Fact]
