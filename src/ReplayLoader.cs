@@ -147,7 +147,7 @@ namespace PeakRecord
             // ensured.
             if (string.IsNullOrEmpty(bundleScene))
             { yield return EnsureReplayBundle(targetScene); }
-            if (ExitRequested) { Destroy(gameObject); yield break; }
+            if (ExitRequested) { sceneLoadDone = true; Destroy(gameObject); yield break; }
             try
             {
                 op = SceneManager.LoadSceneAsync(targetScene, LoadSceneMode.Single);
