@@ -271,17 +271,31 @@ namespace PeakRecord
                     if (actor > 0 && Buffers.TryGetValue(actor, out voice)) CloseSegment(actor, voice);
                 }
             }
+            // Until the fallback runs, the 3 s wait also counts from the start of each push-to-talk.
+            if (!_localTransmitting && transmitting && !_fallbackActive) _lastTapTicks = System.Environment.TickCount;
             _localTransmitting = transmitting;
             LogLocalSourceOnce();
 
             // 后备麦克风只在当前玩家推说、而游戏麦克风管线 3 秒没送来 PCM 时启用。
-            if (!_localTransmitting) return;
+            if (!_localTransmitting) { if (_fallbackActive) SkipFallbackMicrophone(); return; }
             int d = System.Environment.TickCount - _lastTapTicks;
             bool tapSilent = !_fallbackActive && !_fallbackDisabled && d > 3000;
             if (tapSilent) StartFallbackMicrophone();
             // The fallback only pumps while game PCM has been absent for over 2 s. When the game's
             // own feed resumes, the two sources are not mixed.
             if (_fallbackActive && d > 2000) PumpFallbackMicrophone();
+            else if (_fallbackActive) SkipFallbackMicrophone();
+        }
+
+        private static void SkipFallbackMicrophone()
+        {
+            try
+            {
+                if (_fallbackClip == null || string.IsNullOrEmpty(_fallbackDevice)) return;
+                int pos = UnityEngine.Microphone.GetPosition(_fallbackDevice);
+                if (pos >= 0) _fallbackPosition = pos;
+            }
+            catch { }
         }
 
         private static string _fallbackDevice = "";

@@ -88,6 +88,16 @@ namespace PeakRecord.Tests
             recorder.RecordingEnabled = false;
             recorder.MicrophoneType = Recorder.MicType.Photon;
             recorder.RecordingEnabled = true;
+            boot.Run(0.1f);
+            System.Threading.Thread.Sleep(3100);
+            boot.Run(0.1f);
+            recorder.TransmitEnabled = false;
+            boot.Run(0.1f);
+            var fallback = (AudioClip)typeof(Microphone).GetField("s_Clip", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            fallback.SetData(Tone(60000, 0.2f), Microphone.GetPosition(null));
+            boot.Run(1f);
+            recorder.TransmitEnabled = true;
+            boot.Run(1f);
             var native = (Photon.Voice.Windows.WindowsAudioInPusher)typeof(Recorder).GetField("input", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(recorder);
             short[] pcm = Tone(8000, 0.2f).Select(f => (short)(f * 32767f)).ToArray();
             IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(pcm.Length * 2);
@@ -107,10 +117,11 @@ namespace PeakRecord.Tests
             RunManager.Instance.EndGame();
 
             VoiceSegment[] mine = PeakRecorder.Instance.Data.Voice.Where(v => v.Actor == 1).ToArray();
-            Assert.Equal(3, mine.Length);
+            Assert.Equal(4, mine.Length);
             Assert.InRange(mine[0].EndMs - mine[0].StartMs, 450, 560);
             Assert.InRange(mine[1].Samples.Count, 8000 + 5000, 8000 + 6500);
-            Assert.InRange(mine[2].Samples.Count, 8000, 8300);
+            Assert.InRange(mine[2].Samples.Count, 4000 + 5000, 4000 + 6500);
+            Assert.InRange(mine[3].Samples.Count, 8000, 8300);
             Assert.Single(PeakRecorder.Instance.Data.Voice, v => v.Actor == 2);
         }
     }
