@@ -504,7 +504,7 @@ namespace PeakRecord
         private static void Postfix(PhotonView __instance, PhotonStream stream)
         {
             // Leave sits in finally, so timing stays paired even when recording throws.
-            long _pt = PerfProbe.Enter();
+            long probeStart = PerfProbe.Enter();
             try
             {
                 PeakRecorder recorder = PeakRecorder.Instance;
@@ -513,7 +513,7 @@ namespace PeakRecord
                 recorder.NoteSyncSent(__instance, stream);
             }
             catch { }
-            finally { PerfProbe.Leave(3, _pt); }
+            finally { PerfProbe.Leave(3, probeStart); }
         }
     }
 
@@ -524,7 +524,7 @@ namespace PeakRecord
         [HarmonyPrefix]
         private static void Prefix(PhotonView __instance, PhotonStream stream, PhotonMessageInfo info)
         {
-            long _pt = PerfProbe.Enter();
+            long probeStart = PerfProbe.Enter();
             try
             {
                 PeakRecorder recorder = PeakRecorder.Instance;
@@ -538,7 +538,7 @@ namespace PeakRecord
                 recorder.NoteSyncPayload(viewId, (object[])stream.ToArray(), sender);
             }
             catch { }
-            finally { PerfProbe.Leave(4, _pt); }
+            finally { PerfProbe.Leave(4, probeStart); }
         }
     }
 
@@ -549,7 +549,7 @@ namespace PeakRecord
         [HarmonyPrefix]
         private static void Prefix(byte __0, object __1)
         {
-            long _pt = PerfProbe.Enter();
+            long probeStart = PerfProbe.Enter();
             try
             {
                 PeakRecorder recorder = PeakRecorder.Instance;
@@ -558,7 +558,7 @@ namespace PeakRecord
                 recorder.NoteNetEventRaised(__0, __1);
             }
             catch { }
-            finally { PerfProbe.Leave(5, _pt); }
+            finally { PerfProbe.Leave(5, probeStart); }
         }
     }
 
@@ -569,7 +569,7 @@ namespace PeakRecord
         [HarmonyPrefix]
         private static void Prefix(ExitGames.Client.Photon.EventData photonEvent)
         {
-            long _pt = PerfProbe.Enter();
+            long probeStart = PerfProbe.Enter();
             try
             {
                 if (photonEvent == null) return;
@@ -588,7 +588,7 @@ namespace PeakRecord
                 recorder.NoteNetEventReceived(photonEvent.Code, result, photonEvent.Sender);
             }
             catch { }
-            finally { PerfProbe.Leave(6, _pt); }
+            finally { PerfProbe.Leave(6, probeStart); }
         }
     }
 
@@ -599,25 +599,25 @@ namespace PeakRecord
         [HarmonyPrefix]
         private static bool Prefix(ref bool __result)
         {
-            long _pt = PerfProbe.Enter();
+            long probeStart = PerfProbe.Enter();
             // The prefix has no finally, so PerfProbe.Leave must be called on each return path to
             // keep Enter and Leave paired.
             if (!PeakRecorder.ReplayActive)
             {
-                PerfProbe.Leave(2, _pt);
+                PerfProbe.Leave(2, probeStart);
                 return true;
             }
             // 主机模式回放：直接交还真实值。
             if (RecordSettings.ReplayAsHost)
             {
-                PerfProbe.Leave(2, _pt);
+                PerfProbe.Leave(2, probeStart);
                 return true;
             }
             // Returning false skips the real getter, so every IsMasterClient check reads false
             // during replay. Host-only branches then stay off while recorded events rebuild the
             // world.
             __result = false;
-            PerfProbe.Leave(2, _pt);
+            PerfProbe.Leave(2, probeStart);
             return false;
         }
     }

@@ -26,7 +26,7 @@ namespace PeakRecord
         private static bool Prefix()
         {
             // Leave in the finally runs on every exit, including the early returns and the catch.
-            long __prof = PerfProbe.Enter();
+            long probeStart = PerfProbe.Enter();
             try
             {
                 // These run before the local-character check, so they still tick every frame
@@ -58,7 +58,7 @@ namespace PeakRecord
                 // 异常情况: 放行原版, 防止黑屏
                 return true;
             }
-            finally { PerfProbe.Leave(1, __prof); }
+            finally { PerfProbe.Leave(1, probeStart); }
         }
     }
     // ---- 开始录制(兜底) ----

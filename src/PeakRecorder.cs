@@ -1741,9 +1741,9 @@ namespace PeakRecord
 
             // Pass-out and wake-up events follow the FullyPassedOut flag.
             bool passedOut = sample.Flags.HasFlag(CharFlags.FullyPassedOut);
-            if (passedOut && !(_lastPassedOut.TryGetValue(actor, out bool wasP) && wasP))
+            if (passedOut && !(_lastPassedOut.TryGetValue(actor, out bool wasPassedOut) && wasPassedOut))
                 AddEvent(RecordEventType.PassedOut, actor, c);
-            else if (!passedOut && (_lastPassedOut.TryGetValue(actor, out wasP) && wasP))
+            else if (!passedOut && (_lastPassedOut.TryGetValue(actor, out wasPassedOut) && wasPassedOut))
                 AddEvent(RecordEventType.WokeUp, actor, c);
             _lastPassedOut[actor] = passedOut;
 

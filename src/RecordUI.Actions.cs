@@ -101,16 +101,16 @@ namespace PeakRecord
             Row((row, labelArea, controlArea) =>
             {
                 CreateRowLabel(labelArea, RecordSettings.ReplayKeyName(action));
-                RectTransform buttonArea = CreateArea(controlArea, 0f, 0.6f, 0f);
-                RectTransform left = CreateArea(controlArea, 0.62f, 1f, 0f);
-                TMP_Text label = AddText(buttonArea.gameObject, current, waiting ? 18f : 21f, TextAnchor.MiddleLeft);
+                RectTransform valueArea = CreateArea(controlArea, 0f, 0.6f, 0f);
+                RectTransform buttonArea = CreateArea(controlArea, 0.62f, 1f, 0f);
+                TMP_Text label = AddText(valueArea.gameObject, current, waiting ? 18f : 21f, TextAnchor.MiddleLeft);
                 SetStretch(label.rectTransform, 8f, 4f, 8f, 4f);
                 label.color = waiting
                     ? new Color(1f, 0.7f, 0.3f, 1f)
                     : new Color(0.9f, 0.92f, 0.7f, 1f);
                 label.enableWordWrapping = false;
                 label.overflowMode = TextOverflowModes.Ellipsis;
-                MakeButton(left, waiting ? "取消改键" : "改键", waiting ? OffButtonColor : DefaultButtonColor, delegate
+                MakeButton(buttonArea, waiting ? "取消改键" : "改键", waiting ? OffButtonColor : DefaultButtonColor, delegate
                 {
                     if (waiting)
                     {

@@ -327,49 +327,49 @@ public sealed class RecordData
 		{
 			// Takes the largest end time over tracks, events and voice. It is 0 when all three
 			// lists are empty.
-			int num = 0;
+			int latestMs = 0;
 			// A track's end time is its last sample's time, which is 0 for an empty track.
 			foreach (ActorTrack track in Tracks)
 			{
-				if (track.EndTimeMs > num)
+				if (track.EndTimeMs > latestMs)
 				{
-					num = track.EndTimeMs;
+					latestMs = track.EndTimeMs;
 				}
 			}
-			foreach (RecordEvent @event in Events)
+			foreach (RecordEvent evt in Events)
 			{
-				if (@event.TimeMs > num)
+				if (evt.TimeMs > latestMs)
 				{
-					num = @event.TimeMs;
+					latestMs = evt.TimeMs;
 				}
 			}
 			foreach (VoiceSegment voiceSegment in Voice)
 			{
-				if (voiceSegment.EndMs > num)
+				if (voiceSegment.EndMs > latestMs)
 				{
-					num = voiceSegment.EndMs;
+					latestMs = voiceSegment.EndMs;
 				}
 			}
-			int num2 = 0;
-			foreach (ActorTrack track2 in Tracks)
+			int longestTrackSamples = 0;
+			foreach (ActorTrack track in Tracks)
 			{
-				if (track2.Count > num2)
+				if (track.Count > longestTrackSamples)
 				{
-					num2 = track2.Count;
+					longestTrackSamples = track.Count;
 				}
 			}
 			// A frame-based length: the longest track's sample count divided by the manifest frame
 			// rate. For example, 1200 samples at 20 fps give 60000 ms. It stays 0 when there is no
 			// manifest, the rate is not positive, or every track is empty.
-			int num3 = ((Manifest != null && Manifest.frameRate > 0f && num2 > 0) ? ((int)((float)num2 * 1000f / Manifest.frameRate)) : 0);
+			int frameBasedMs = ((Manifest != null && Manifest.frameRate > 0f && longestTrackSamples > 0) ? ((int)((float)longestTrackSamples * 1000f / Manifest.frameRate)) : 0);
 			// If the latest timestamp exceeds four times the frame-based length plus a minute, the
 			// duration falls back to the frame-based length plus 5 s. With 60000 ms the limit is
 			// 300000 ms, so a stray event at 400000 ms yields 65000 ms.
-			if (num3 > 0 && num > num3 * 4 + 60000)
+			if (frameBasedMs > 0 && latestMs > frameBasedMs * 4 + 60000)
 			{
-				num = num3 + 5000;
+				latestMs = frameBasedMs + 5000;
 			}
-			return num;
+			return latestMs;
 		}
 	}
 
@@ -380,12 +380,12 @@ public sealed class RecordData
 	{
 		get
 		{
-			int num = 0;
+			int total = 0;
 			foreach (ActorTrack track in Tracks)
 			{
-				num += track.Count;
+				total += track.Count;
 			}
-			return num;
+			return total;
 		}
 	}
 

@@ -251,12 +251,12 @@ namespace PeakRecord
             if (go == null) return;
             try
             {
-                Renderer[] rbs = go.GetComponentsInChildren<Renderer>(true);
-                for (int i = 0; i < rbs.Length; i++)
+                Renderer[] renderers = go.GetComponentsInChildren<Renderer>(true);
+                for (int i = 0; i < renderers.Length; i++)
                 {
-                    if (rbs[i] == null) continue;
-                    rbs[i].enabled = false;
-                    rbs[i].forceRenderingOff = true;
+                    if (renderers[i] == null) continue;
+                    renderers[i].enabled = false;
+                    renderers[i].forceRenderingOff = true;
                 }
             }
             catch { }

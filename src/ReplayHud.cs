@@ -1310,14 +1310,14 @@ namespace PeakRecord
             {
                 // 松开事件可能收不到（指针移出窗口等），因此同时检查左/右键的物理状态：
                 // 左键松开事件、右键已松开、左键已松开，任一成立即结束拖动并保存。
-                bool button1Up = e.type == EventType.MouseUp && e.button == 0;
+                bool leftUpEvent = e.type == EventType.MouseUp && e.button == 0;
                 // Releasing the right button ends adjust mode, so it also ends and saves any drag
                 // in progress.
                 bool adjustModeOff = !Input.GetMouseButton(1);
                 // Polling the physical left-button state also ends the drag when the MouseUp event
                 // never reaches this window.
-                bool mouseButton0Up = !Input.GetMouseButton(0);
-                if (button1Up || adjustModeOff || mouseButton0Up)
+                bool leftReleased = !Input.GetMouseButton(0);
+                if (leftUpEvent || adjustModeOff || leftReleased)
                 {
                     // SaveHudDrag clears the dragging flag before it persists anything, so the
                     // drag ends even if the save throws.

@@ -92,34 +92,34 @@ namespace PeakRecord
             try { CompatibilityHooks.ApplyBeforeMapLoad(_data.Manifest); Plugin.Log?.LogInfo("[兼容性] " + CompatibilityHooks.Describe()); }
             catch (Exception e) { Plugin.Log?.LogWarning("[兼容性] 应用 mod 兼容状态失败: " + e.Message); }
             Plugin.Log?.LogInfo("[地图还原] 当前目录: " + GameMapCatalog.Describe());
-            string pintMap;
+            string bundleNote;
             // A map bundled with the recording takes priority. Without one, its message is logged
             // as a warning and the catalog resolves a scene.
-            var bundleScene = RecordMapBundle.PrepareScene(_data, _data.Manifest.sceneName, out pintMap);
+            var bundleScene = RecordMapBundle.PrepareScene(_data, _data.Manifest.sceneName, out bundleNote);
             string targetScene;
             if (!string.IsNullOrEmpty(bundleScene))
             {
                 targetScene = bundleScene;
-                if (!string.IsNullOrEmpty(pintMap))
+                if (!string.IsNullOrEmpty(bundleNote))
                 {
-                    Plugin.Log?.LogInfo("[地图还原] " + pintMap);
-                    ReplayCameraController.PushFeed("[地图还原] " + pintMap);
+                    Plugin.Log?.LogInfo("[地图还原] " + bundleNote);
+                    ReplayCameraController.PushFeed("[地图还原] " + bundleNote);
                 }
             }
             else
             {
-                if (!string.IsNullOrEmpty(pintMap))
+                if (!string.IsNullOrEmpty(bundleNote))
                 {
-                    Plugin.Log?.LogWarning("[地图还原] " + pintMap);
-                    ReplayCameraController.PushFeed("[地图还原] " + pintMap);
+                    Plugin.Log?.LogWarning("[地图还原] " + bundleNote);
+                    ReplayCameraController.PushFeed("[地图还原] " + bundleNote);
                 }
-                string placed;
+                string catalogNote;
                 targetScene = GameMapCatalog.Resolve(_data.Manifest.sceneName, _data.Manifest.biomeId,
-                    _data.Manifest.gameVersion, _data.Manifest.mapSetHash, _data.Manifest.levelIndex, out placed);
-                if (!string.IsNullOrEmpty(placed))
+                    _data.Manifest.gameVersion, _data.Manifest.mapSetHash, _data.Manifest.levelIndex, out catalogNote);
+                if (!string.IsNullOrEmpty(catalogNote))
                 {
-                    Plugin.Log?.LogInfo("[地图还原] " + placed);
-                    ReplayCameraController.PushFeed("[地图还原] " + placed);
+                    Plugin.Log?.LogInfo("[地图还原] " + catalogNote);
+                    ReplayCameraController.PushFeed("[地图还原] " + catalogNote);
                 }
                 // If the catalog cannot resolve a scene, the default scene is used so loading can
                 // still go ahead.

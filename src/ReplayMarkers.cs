@@ -53,18 +53,18 @@ private static readonly Encoding Utf8NoBom = new UTF8Encoding(false);
                 if (!File.Exists(path)) return;       /* 没有旁车文件: 静默返回 */
 
                 // 内存里本来就有相同标记的跳过
-                var missing = new HashSet<string>(StringComparer.Ordinal);
+                var known = new HashSet<string>(StringComparer.Ordinal);
                 for (int i = 0; i < data.Events.Count; i++)
                 {
                     var e = data.Events[i];
-                    if (e != null && e.Type == RecordEventType.Marker) missing.Add(MarkerKey(e.TimeMs, e.Text));
+                    if (e != null && e.Type == RecordEventType.Marker) known.Add(MarkerKey(e.TimeMs, e.Text));
                 }
                 int duration = data.DurationMs;
 
                 string[] lines;
                 try { lines = File.ReadAllLines(path, Utf8DetectBom); }
                 catch (Exception e) { Plugin.Log?.LogWarning("[时间轴标记] 读取旁车文件失败(只使用记录内嵌标记): " + e.Message); return; }
-                var add = null as List<RecordEvent>;
+                List<RecordEvent> added = null;
                 int err = 0;
                 for (int i = 0; i < lines.Length; i++)
                 {
@@ -74,28 +74,28 @@ private static readonly Encoding Utf8NoBom = new UTF8Encoding(false);
                     // Clamps to [0, duration]. With a duration of 90000, a line at 120000 becomes
                     // 90000. Clamping comes before the duplicate check.
                     t = Math.Min(Math.Max(0, t), duration);
-                    if (!missing.Add(MarkerKey(t, text))) continue;      /* 重复的标记跳过 */
-                    if (add == null) add = new List<RecordEvent>();
-                    add.Add(new RecordEvent { TimeMs = t, Type = RecordEventType.Marker, Actor = -1, Text = text });
+                    if (!known.Add(MarkerKey(t, text))) continue;      /* 重复的标记跳过 */
+                    if (added == null) added = new List<RecordEvent>();
+                    added.Add(new RecordEvent { TimeMs = t, Type = RecordEventType.Marker, Actor = -1, Text = text });
                 }
 
-                if (add == null || add.Count == 0)
+                if (added == null || added.Count == 0)
                 {
                     if (err > 0) Plugin.Log?.LogWarning($"[时间轴标记] 旁车文件有 {err} 行无法解析, 已跳过: {Path.GetFileName(path)}");
                     return;
                 }
                 // 按时间插入而不是整表重排
-                add.Sort((a, b) => a.TimeMs.CompareTo(b.TimeMs));
-                for (int i = 0; i < add.Count; i++)
+                added.Sort((a, b) => a.TimeMs.CompareTo(b.TimeMs));
+                for (int i = 0; i < added.Count; i++)
                 {
-                    var ev = add[i];
+                    var ev = added[i];
                     data.Events.Insert(LowerBound(data.Events, ev.TimeMs), ev);
                 }
                 // Binary insertion assumes the list was already ordered. If any pair is out of
                 // order, the whole list is sorted, with null events treated as time 0.
                 EnsureSorted(data.Events);
 
-                Plugin.Log?.LogInfo($"[时间轴标记] 已从旁车合并 {add.Count} 条标记: {Path.GetFileName(path)}(时长 {duration / 1000f:F1}s 不变)。");
+                Plugin.Log?.LogInfo($"[时间轴标记] 已从旁车合并 {added.Count} 条标记: {Path.GetFileName(path)}(时长 {duration / 1000f:F1}s 不变)。");
                 if (err > 0) Plugin.Log?.LogWarning($"[时间轴标记] 旁车文件有 {err} 行无法解析, 已跳过: {Path.GetFileName(path)}");
             }
             catch (Exception e)
