@@ -38,7 +38,7 @@ namespace PeakRecord
 
         public static string Name(byte origin)
         {
-            switch ((int)origin)
+            switch (origin)
             {
                 case Out: return "出站";
                 case In: return "入站";

@@ -535,7 +535,7 @@ namespace PeakRecord
                 int sender = -1;
                 // If the sender cannot be read, it is stored as -1.
                 try { if (info.Sender != null) sender = info.Sender.ActorNumber; } catch { }
-                recorder.NoteSyncPayload(viewId, (object[])stream.ToArray(), sender);
+                recorder.NoteSyncPayload(viewId, stream.ToArray(), sender);
             }
             catch { }
             finally { PerfProbe.Leave(4, probeStart); }
@@ -584,8 +584,7 @@ namespace PeakRecord
 
                 PeakRecorder recorder = PeakRecorder.Instance;
                 if (recorder == null || !recorder.IsRecording || PeakRecorder.ReplayActive) return;
-                object result = photonEvent[photonEvent.CustomDataKey];
-                recorder.NoteNetEventReceived(photonEvent.Code, result, photonEvent.Sender);
+                recorder.NoteNetEventReceived(photonEvent.Code, photonEvent[photonEvent.CustomDataKey], photonEvent.Sender);
             }
             catch { }
             finally { PerfProbe.Leave(6, probeStart); }

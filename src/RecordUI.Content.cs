@@ -85,10 +85,8 @@ namespace PeakRecord
                     ? new Color(0.50f, 0.30f, 0.10f, 1f)
                     : (marker.IsCampfire ? new Color(0.34f, 0.24f, 0.13f, 1f) : new Color(0.15f, 0.24f, 0.31f, 1f));
 
-                string labelCopy = shortLabel;
-                string markerLabelCopy = markerLabel;
                 Button button = MakeButton(_timelineJumpRowA, text, buttonColor,
-                    () => HandleTimelineJumpClick(target, labelCopy, markerLabelCopy), false);
+                    () => HandleTimelineJumpClick(target, shortLabel, markerLabel), false);
                 RectTransform rect = button.GetComponent<RectTransform>();
                 rect.anchorMin = new Vector2(0f, 0.5f);
                 rect.anchorMax = new Vector2(0f, 0.5f);

@@ -361,7 +361,7 @@ public sealed class RecordData
 			// A frame-based length: the longest track's sample count divided by the manifest frame
 			// rate. For example, 1200 samples at 20 fps give 60000 ms. It stays 0 when there is no
 			// manifest, the rate is not positive, or every track is empty.
-			int frameBasedMs = ((Manifest != null && Manifest.frameRate > 0f && longestTrackSamples > 0) ? ((int)((float)longestTrackSamples * 1000f / Manifest.frameRate)) : 0);
+			int frameBasedMs = ((Manifest != null && Manifest.frameRate > 0f && longestTrackSamples > 0) ? (int)(longestTrackSamples * 1000f / Manifest.frameRate) : 0);
 			// If the latest timestamp exceeds four times the frame-based length plus a minute, the
 			// duration falls back to the frame-based length plus 5 s. With 60000 ms the limit is
 			// 300000 ms, so a stray event at 400000 ms yields 65000 ms.
