@@ -37,14 +37,14 @@ internal static class NetEventCode
 	{
 		switch (code)
 		{
-			case 200: return "RPC";
-			case 201: return "观察流";
-			case 202: return "生成";
-			case 204: return "销毁";
-			case 206: return "观察流(可靠)";
-			case 209: return "所有权请求";
-			case 210: return "所有权转移";
-			case 253: return "属性";
+			case Rpc: return "RPC";
+			case Serialize: return "观察流";
+			case Instantiate: return "生成";
+			case Destroy: return "销毁";
+			case SerializeReliable: return "观察流(可靠)";
+			case OwnershipRequest: return "所有权请求";
+			case OwnershipTransfer: return "所有权转移";
+			case Properties: return "属性";
 			default:  return "事件" + code.ToString();
 		}
 	}

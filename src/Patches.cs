@@ -513,7 +513,7 @@ namespace PeakRecord
                 recorder.NoteSyncSent(__instance, stream);
             }
             catch { }
-            finally { PerfProbe.Leave(3, probeStart); }
+            finally { PerfProbe.Leave(PerfProbe.SerializeView, probeStart); }
         }
     }
 
@@ -538,7 +538,7 @@ namespace PeakRecord
                 recorder.NoteSyncPayload(viewId, stream.ToArray(), sender);
             }
             catch { }
-            finally { PerfProbe.Leave(4, probeStart); }
+            finally { PerfProbe.Leave(PerfProbe.DeserializeView, probeStart); }
         }
     }
 
@@ -558,7 +558,7 @@ namespace PeakRecord
                 recorder.NoteNetEventRaised(__0, __1);
             }
             catch { }
-            finally { PerfProbe.Leave(5, probeStart); }
+            finally { PerfProbe.Leave(PerfProbe.RaiseEventInternal, probeStart); }
         }
     }
 
@@ -587,7 +587,7 @@ namespace PeakRecord
                 recorder.NoteNetEventReceived(photonEvent.Code, photonEvent[photonEvent.CustomDataKey], photonEvent.Sender);
             }
             catch { }
-            finally { PerfProbe.Leave(6, probeStart); }
+            finally { PerfProbe.Leave(PerfProbe.OnEvent, probeStart); }
         }
     }
 
@@ -603,20 +603,20 @@ namespace PeakRecord
             // keep Enter and Leave paired.
             if (!PeakRecorder.ReplayActive)
             {
-                PerfProbe.Leave(2, probeStart);
+                PerfProbe.Leave(PerfProbe.IsMasterClient, probeStart);
                 return true;
             }
             // 主机模式回放：直接交还真实值。
             if (RecordSettings.ReplayAsHost)
             {
-                PerfProbe.Leave(2, probeStart);
+                PerfProbe.Leave(PerfProbe.IsMasterClient, probeStart);
                 return true;
             }
             // Returning false skips the real getter, so every IsMasterClient check reads false
             // during replay. Host-only branches then stay off while recorded events rebuild the
             // world.
             __result = false;
-            PerfProbe.Leave(2, probeStart);
+            PerfProbe.Leave(PerfProbe.IsMasterClient, probeStart);
             return false;
         }
     }

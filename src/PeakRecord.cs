@@ -58,7 +58,7 @@ namespace PeakRecord
                 // 异常情况: 放行原版, 防止黑屏
                 return true;
             }
-            finally { PerfProbe.Leave(1, probeStart); }
+            finally { PerfProbe.Leave(PerfProbe.OurFrameHook, probeStart); }
         }
     }
     // ---- 开始录制(兜底) ----

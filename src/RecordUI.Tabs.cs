@@ -97,18 +97,18 @@ public static partial class RecordUI
 
         // One page per 8 files, and at least one page even when the list is empty. For example, 17
         // files gives ceil(17/8) = 3 pages, and page 2 starts at index 16.
-        int pageCount = Mathf.Max(1, Mathf.CeilToInt(files.Length / 8f));
+        int pageCount = Mathf.Max(1, Mathf.CeilToInt(files.Length / (float)PageSize));
         // The clamp catches a page index that ran past the end, either from the pager's next
         // button or because files were deleted or the .part filter shrank the list.
         _page = Mathf.Clamp(_page, 0, pageCount - 1);
-        int first = _page * 8;
+        int first = _page * PageSize;
 
         if (files.Length == 0)
         {
             AddInfo("目录内没有记录文件。");
         }
 
-        for (int i = first; i < files.Length && i < first + 8; i++)
+        for (int i = first; i < files.Length && i < first + PageSize; i++)
         {
             string path = files[i];
             bool selected = path == _selectedPath;
@@ -124,7 +124,7 @@ public static partial class RecordUI
         }
 
         // The pager row appears only when there is more than one page.
-        if (files.Length > 8)
+        if (files.Length > PageSize)
         {
             AddPagerRow(_page, pageCount, files.Length);
         }

@@ -319,7 +319,7 @@ namespace PeakRecord
             float now = Time.unscaledTime;
             // Pruning before the capacity check keeps expired entries from pushing out live ones.
             PruneToasts(now);                                 // 顺手清掉过期条目
-            while (Toasts.Count >= 5)                         // 最多同屏 5 条, 挤掉最老的
+            while (Toasts.Count >= ToastMax)                         // 最多同屏 5 条, 挤掉最老的
                 Toasts.RemoveAt(0);
             // Unscaled time lets notices expire even when the game's time scale is slowed or
             // stopped.

@@ -17,7 +17,7 @@ public static class ReplayOptimizations
     public static bool NameTagFrame()
     {
         _frameCounter++;
-        if (_frameCounter >= 3)
+        if (_frameCounter >= NameTagUpdateEveryNFrames)
         {
             _frameCounter = 0;
             return true;

@@ -29,7 +29,7 @@ namespace PeakRecord
         /// <summary>
         /// This is 480000 samples at 16 kHz. A longer segment is split rather than grown.
         /// </summary>
-        private const int MaxSegmentSamples = 16000 * 30;   // 单段最多 30 秒，防止一段语音吃掉几百 MB
+        private const int MaxSegmentSamples = TargetRate * 30;   // 单段最多 30 秒，防止一段语音吃掉几百 MB
         private static bool _sessionActive;
         /// <summary>
         /// These are read without the lock by audio callbacks on other threads.
