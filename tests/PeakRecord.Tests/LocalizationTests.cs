@@ -8,7 +8,7 @@ using static PeakRecord.Tests.RecordUITests;
 
 namespace PeakRecord.Tests
 {
-    /// <summary>The language files (issue 8): extracted at the start, read by the menu and its status line.</summary>
+    /// <summary>The language files: extracted at the start, read by the menu and its status line.</summary>
     public class LocalizationTests : System.IDisposable
     {
         Boot _boot;

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace PeakRecord.Tests
 {
-    /// <summary>Network traffic (job 5) and identify queries (job 22) while recording.</summary>
+    /// <summary>Network traffic and identify queries while recording.</summary>
     public class NetworkRecordingTests
     {
         static Item GroundItem(ushort itemID) => RecordingTests.GroundItem(itemID);

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace PeakRecord.Tests
 {
-    /// <summary>The in-game menu (issue 6), driven through the stand-in's input and the rows' controls.</summary>
+    /// <summary>The in-game menu, driven through the stand-in's input and the rows' controls.</summary>
     public class RecordUITests : System.IDisposable
     {
         Boot _boot;

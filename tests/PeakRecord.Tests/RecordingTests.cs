@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PeakRecord.Tests
 {
-    /// <summary>Recording a climb (jobs 2, 3, 4, 21, 25; issues 3 and 9) through the game's own calls.</summary>
+    /// <summary>Recording a climb through the game's own calls.</summary>
     public class RecordingTests
     {
         internal static void Walk(Boot boot, float seconds, params Character[] who)

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PeakRecord.Tests
 {
-    /// <summary>Voice recording (job 6): remote voices through the voice handler, the local microphone hooks.</summary>
+    /// <summary>Voice recording: remote voices through the voice handler, the local microphone hooks.</summary>
     public class VoiceRecordingTests
     {
         internal static float[] Tone(int samples, float amplitude)
