@@ -150,7 +150,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
             int jumpTo = LowerBoundNetEvent(target);
             int skippedN = Mathf.Max(0, jumpTo - _lastNetEventIndex);
             _lastNetEventIndex = jumpTo;
-            Plugin.Log?.LogWarning($"[大跳转] 快进超时({hardElapsed:F1}s >= {_catchUpTimeoutSeconds:F0}s, 抽样={(ViewSamplingActive ? "开" : "关/全量")}): 放弃目标 {target / MidGameStartThresholdMs:F1}s 之前剩余的 {skippedN} 条事件, 直接完成跳转(不回滚已投递的世界状态)。");
+            Plugin.Log?.LogWarning($"[大跳转] 快进超时({hardElapsed:F1}s >= {_catchUpTimeoutSeconds:F0}s, 抽样={(ViewSamplingActive ? "开" : "关/全量")}): 放弃目标 {target / 1000f:F1}s 之前剩余的 {skippedN} 条事件, 直接完成跳转(不回滚已投递的世界状态)。");
         }
 
         // 投递后的冷却帧: 期间不投递新事件。
@@ -274,8 +274,8 @@ public sealed partial class ReplayEngine : MonoBehaviour
         string retrySummary = _catchUpRetryEnabled ? NetReplay.EndCatchUpSession() : "";
         _catchUpRetryEnabled = false;
         float elapsed = UnityEngine.Time.unscaledTime - _catchUpStartedAt;
-        Plugin.Log?.LogInfo($"[大跳转] 目标={target / MidGameStartThresholdMs:F1}s 已处理事件={_lastNetEventIndex}/{Data.NetEvents.Count} 注入成功={_catchUpInjected} 延迟入队={_catchUpDeferred} 延迟重试成功={NetReplay.CatchUpRetried} 失败={_catchUpFailed} 跳过={_catchUpSkipped} 最终缺失view={NetReplay.CatchUpMissingViews} 耗时={elapsed:F1}s{(_catchUpTimedOut ? " 超时=是" : "")}{(string.IsNullOrEmpty(retrySummary) ? "" : " | " + retrySummary)}");
-        Plugin.Log?.LogInfo($"回放静默快进完成: 事件下标 {_lastNetEventIndex}/{Data.NetEvents.Count}, 已到 {target / MidGameStartThresholdMs:F1}s, {(stayPausedHere ? "按跳转规则暂停" : "恢复播放")}。");
+        Plugin.Log?.LogInfo($"[大跳转] 目标={target / 1000f:F1}s 已处理事件={_lastNetEventIndex}/{Data.NetEvents.Count} 注入成功={_catchUpInjected} 延迟入队={_catchUpDeferred} 延迟重试成功={NetReplay.CatchUpRetried} 失败={_catchUpFailed} 跳过={_catchUpSkipped} 最终缺失view={NetReplay.CatchUpMissingViews} 耗时={elapsed:F1}s{(_catchUpTimedOut ? " 超时=是" : "")}{(string.IsNullOrEmpty(retrySummary) ? "" : " | " + retrySummary)}");
+        Plugin.Log?.LogInfo($"回放静默快进完成: 事件下标 {_lastNetEventIndex}/{Data.NetEvents.Count}, 已到 {target / 1000f:F1}s, {(stayPausedHere ? "按跳转规则暂停" : "恢复播放")}。");
     }
 
     /// <summary>静默快进进行中: 隐藏所有替身角色的可见渲染。</summary>
@@ -701,7 +701,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
     /// <summary>
     /// The retention time is never below MaxTimelineMarkers.
     /// </summary>
-    private static int GetTrajectoryRetentionMs() => Mathf.Max(MaxTimelineMarkers, Mathf.RoundToInt(RecordSettings.TrajectoryRetentionSeconds * MidGameStartThresholdMs));
+    private static int GetTrajectoryRetentionMs() => Mathf.Max(MaxTimelineMarkers, Mathf.RoundToInt(RecordSettings.TrajectoryRetentionSeconds * 1000f));
 
     /// <summary>
     /// 录制中的本局结束 ⇒ 回放停在当前画面, 不进入游戏结束流程。

@@ -285,7 +285,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
             // Held items (HolderSlot >= 0) get half the smoothing time of loose items, so they
             // stay closer to the hand.
             float smoothTime = state.HolderSlot >= 0 ? 0.035f : 0.07f;
-            Vector3 position = Vector3.SmoothDamp(transform.position, target, ref obj.SmoothVelocity, smoothTime, MidGameStartThresholdMs, dt);
+            Vector3 position = Vector3.SmoothDamp(transform.position, target, ref obj.SmoothVelocity, smoothTime, 1000f, dt);
             transform.position = position;
             // Rotation turns at most 1440° per second of dt, about 23° in a 16 ms frame.
             transform.rotation = Quaternion.RotateTowards(transform.rotation, targetRotation, 1440f * dt);
@@ -363,7 +363,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
             }
             SnapLocalStandInToCamera();
             string who = actor > 0 ? "玩家 " + actor.ToString() : "无可用替身";
-            Plugin.Log?.LogInfo(string.Format("[相机] 起始机位: {0} @ {1:F1}s 位置={2:F1} (请求 {3:F1}s, {4})。", who, sampleMs / MidGameStartThresholdMs, start, startAtMs / MidGameStartThresholdMs, source));
+            Plugin.Log?.LogInfo(string.Format("[相机] 起始机位: {0} @ {1:F1}s 位置={2:F1} (请求 {3:F1}s, {4})。", who, sampleMs / 1000f, start, startAtMs / 1000f, source));
         }
         catch (Exception ex)
         {
@@ -527,7 +527,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
         }
         // Playhead advance since the previous frame. It is clamped at 0, so a backward seek gives
         // 0 instead of a negative delta.
-        PlayheadDeltaSeconds = Mathf.Max(0f, (PlayheadMs - _lastPlayheadTickMs) / MidGameStartThresholdMs);
+        PlayheadDeltaSeconds = Mathf.Max(0f, (PlayheadMs - _lastPlayheadTickMs) / 1000f);
         _lastPlayheadTickMs = PlayheadMs;
         // While the game's own pause menu is open, the whole frame stops here. Playhead, events
         // and voice freeze, and voice is stopped once on entry.
@@ -598,7 +598,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
         {
             if (_netEventsCaughtUp)
             {
-                PlayheadMs += Time.unscaledDeltaTime * MidGameStartThresholdMs * Speed;
+                PlayheadMs += Time.unscaledDeltaTime * 1000f * Speed;
             }
             else
             {
@@ -651,7 +651,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
         _pfFrames++;
         _pfReal += Time.unscaledDeltaTime;
         _pfTimer += Time.unscaledDeltaTime;
-        float frameMs = Time.unscaledDeltaTime * MidGameStartThresholdMs;
+        float frameMs = Time.unscaledDeltaTime * 1000f;
         if (frameMs > _pfWorstFrameMs)
         {
             _pfWorstFrameMs = frameMs;
@@ -672,7 +672,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
         if (_pfTimer >= reportInterval)
         {
             _pfTimer = 0f;
-            float currentFrameMs = Time.unscaledDeltaTime * MidGameStartThresholdMs;
+            float currentFrameMs = Time.unscaledDeltaTime * 1000f;
             int frames = Mathf.Max(1, _pfFrames);
             double oursMs = (_pfAvatars + _pfEvents + _pfWorld) / frames;
             double physicsMs = _pfFixedPhase / frames;
@@ -682,7 +682,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
             if (avgFrameMs >= 33d || _pfWorstFrameMs >= 50f)
             {
                 string tag = "[帧体检·掉帧]";
-                Plugin.Log?.LogInfo(string.Format("{0} 回放 {1:F1}s 样本 {2} 帧 最长单帧 {3:F0}ms | 角色 {4:F2}ms | 事件注入(含语音/游戏时间) {5:F2}ms | 世界+其它 {6:F2}ms | 本帧 {7:F1}ms 平均 {8:F0}ms(≈{9:F1}fps) | 播放速度={10:F2}x | 事件投递={11}/{12}ms | 未追平帧={13} | 替身={14} 语音段={15}", tag, PlayheadMs / MidGameStartThresholdMs, _pfFrames, _pfWorstFrameMs, _pfAvatars / frames, _pfEvents / frames, _pfWorld / frames, currentFrameMs, avgFrameMs, avgFrameMs > 0.5 ? 1000d / avgFrameMs : 0d, _pfReal > SlowFrameSec ? (PlayheadMs - _pfLastMs) / MidGameStartThresholdMs / _pfReal : 1f, NetReplay.EventInjected - _pfLastInjected, (int)(_pfReal * MidGameStartThresholdMs), _netLagFrames, _avatars.Count, Data.Voice.Count));
+                Plugin.Log?.LogInfo(string.Format("{0} 回放 {1:F1}s 样本 {2} 帧 最长单帧 {3:F0}ms | 角色 {4:F2}ms | 事件注入(含语音/游戏时间) {5:F2}ms | 世界+其它 {6:F2}ms | 本帧 {7:F1}ms 平均 {8:F0}ms(≈{9:F1}fps) | 播放速度={10:F2}x | 事件投递={11}/{12}ms | 未追平帧={13} | 替身={14} 语音段={15}", tag, PlayheadMs / 1000f, _pfFrames, _pfWorstFrameMs, _pfAvatars / frames, _pfEvents / frames, _pfWorld / frames, currentFrameMs, avgFrameMs, avgFrameMs > 0.5 ? 1000d / avgFrameMs : 0d, _pfReal > SlowFrameSec ? (PlayheadMs - _pfLastMs) / 1000f / _pfReal : 1f, NetReplay.EventInjected - _pfLastInjected, (int)(_pfReal * 1000f), _netLagFrames, _avatars.Count, Data.Voice.Count));
                 double preScriptsMs = _pfPreOursScripts / frames;
                 double otherLateMs = _pfOtherLate / frames;
                 double postLatePhaseMs = _pfPostLatePhase / frames;
@@ -704,7 +704,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
             }
             else
             {
-                Plugin.Log?.LogInfo(string.Format("[回放状态] {0:F0}s/{1:F0}s 平均帧 {2:F0}ms(≈{3:F0}fps) 播放速度={4:F2}x 投递={5:F0}/s 未追平帧={6} | 我们 {7:F1}ms 物理 {8:F1}ms 渲染管线 {9:F1}ms", PlayheadMs / MidGameStartThresholdMs, DurationMs / MidGameStartThresholdMs, avgFrameMs, avgFrameMs > 0.5 ? 1000d / avgFrameMs : 0d, _pfReal > SlowFrameSec ? (PlayheadMs - _pfLastMs) / MidGameStartThresholdMs / _pfReal : 1f, (NetReplay.EventInjected - _pfLastInjected) / Mathf.Max(1f, _pfReal), _netLagFrames, oursMs, physicsMs, renderMs));
+                Plugin.Log?.LogInfo(string.Format("[回放状态] {0:F0}s/{1:F0}s 平均帧 {2:F0}ms(≈{3:F0}fps) 播放速度={4:F2}x 投递={5:F0}/s 未追平帧={6} | 我们 {7:F1}ms 物理 {8:F1}ms 渲染管线 {9:F1}ms", PlayheadMs / 1000f, DurationMs / 1000f, avgFrameMs, avgFrameMs > 0.5 ? 1000d / avgFrameMs : 0d, _pfReal > SlowFrameSec ? (PlayheadMs - _pfLastMs) / 1000f / _pfReal : 1f, (NetReplay.EventInjected - _pfLastInjected) / Mathf.Max(1f, _pfReal), _netLagFrames, oursMs, physicsMs, renderMs));
             }
             _pfAvatars = 0d;
             _pfEvents = 0d;
@@ -877,7 +877,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
         {
             try
             {
-                return Mathf.Clamp(Time.unscaledDeltaTime * MidGameStartThresholdMs * 0.5f, 8f, 400f);
+                return Mathf.Clamp(Time.unscaledDeltaTime * 1000f * 0.5f, 8f, 400f);
             }
             catch
             {

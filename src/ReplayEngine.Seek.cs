@@ -275,7 +275,7 @@ namespace PeakRecord
             }
 
             // 后向跳转(>1s)
-            if (UseEventStream && target < before - MidGameStartThresholdMs)
+            if (UseEventStream && target < before - 1000f)
             {
                 // forceReloadSeek=1 才强制重开场景(区域/篝火等世界状态可能对不上)
                 if (RecordSettings.ForceReloadSeek)
@@ -307,7 +307,7 @@ namespace PeakRecord
             }
 
             // 时间轴向前大跳(>1s): 不重载场景, 从当前下标继续静默投递追赶到目标。
-            if ((UseEventStream && target > before + MidGameStartThresholdMs) && timelineJump)
+            if ((UseEventStream && target > before + 1000f) && timelineJump)
             {
                 // Forward timeline jumps past the threshold deliver events silently up to the
                 // target. They never pass through IsSeekTargetSafe below.
@@ -320,7 +320,7 @@ namespace PeakRecord
             string seekWindow;
             // Only non-timeline forward moves larger than the threshold reach this check. Smaller
             // moves and non-event-stream seeks move the playhead directly.
-            if (UseEventStream && target > before + MidGameStartThresholdMs && !IsSeekTargetSafe(target, before, out seekReason, out seekWindow))
+            if (UseEventStream && target > before + 1000f && !IsSeekTargetSafe(target, before, out seekReason, out seekWindow))
             {
                 Plugin.Log?.LogWarning($"[快进限制] 拒绝向前跳转 {before / 1000f:F1}s -> {target / 1000f:F1}s: {seekReason}; 当前{seekWindow}。播放头保持不变。");
                 ReplayCameraController.PushFeed($"[快进限制] 不能跳到 {target / 1000f:F1}s: {seekReason}({seekWindow})");
@@ -331,7 +331,7 @@ namespace PeakRecord
             // 就地推进
             PlayheadMs = target;
             FinishSeek(before, target, "");
-            if (!(UseEventStream && target < before - MidGameStartThresholdMs)) ClearStateMismatch();
+            if (!(UseEventStream && target < before - 1000f)) ClearStateMismatch();
             // Clamping can leave the target equal to the old playhead. The pause, completion state
             // and camera clamp happen only on a real move.
             bool moved = Mathf.Abs(PlayheadMs - before) >= 0.5f;
@@ -400,7 +400,7 @@ namespace PeakRecord
             _lastRpcIndex = LowerBoundRpc(ms);
             _lastSyncIndex = LowerBoundSync(ms);
             _lastNetEventIndex = LowerBoundNetEvent(ms);
-            if (Mathf.Abs(PlayheadMs - before) >= MidGameStartThresholdMs)
+            if (Mathf.Abs(PlayheadMs - before) >= 1000f)
                 Plugin.Log?.LogInfo($"回放跳转: {before / 1000f:F1}s -> {PlayheadMs / 1000f:F1}s (事件下标={_lastEventIndex}, RPC下标={_lastRpcIndex}/{Data.Rpcs.Count}, 同步下标={_lastSyncIndex}/{Data.Syncs.Count}, 网络事件下标={_lastNetEventIndex}/{Data.NetEvents.Count}){(string.IsNullOrEmpty(note) ? "" : " · " + note)}");
             // Trails from the old time are cleared and rebuilt for the new playhead.
             foreach (var av in _avatars)
@@ -568,7 +568,7 @@ namespace PeakRecord
         }
 
         // 按钮/提示用的「游戏单位秒」格式 (1000 ms = 1 s)
-        private static string FormatSeekTime(float ms) => (ms / MidGameStartThresholdMs).ToString("F1") + "s";
+        private static string FormatSeekTime(float ms) => (ms / 1000f).ToString("F1") + "s";
 
         private bool IsSeekTargetSafe(float targetMs, float fromMs, out string reason, out string windowText)
         {

@@ -537,7 +537,7 @@ namespace PeakRecord
                 NetReplay.BeginCatchUpSession();
                 Plugin.Log?.LogInfo(string.Format(
                     "[大跳转] 开始静默快进: 目标 {0:F1}s, 单帧预算 {1} 条/{2:F0}ms, 批间空 {3} 帧; 找不到 view 的 RPC/观察流进入延迟重试队列(最长 {4} 帧)。",
-                    _catchUpTargetMs / MidGameStartThresholdMs, CatchUpEventsPerFrame, CatchUpSliceMs, CatchUpBatchCooldownFrames, CatchUpRetryWaitFrames));
+                    _catchUpTargetMs / 1000f, CatchUpEventsPerFrame, CatchUpSliceMs, CatchUpBatchCooldownFrames, CatchUpRetryWaitFrames));
             }
             else
             {
@@ -549,7 +549,7 @@ namespace PeakRecord
                 // restarts at 0 instead of at the requested time.
                 PlayheadMs = 0f;
                 if (_catchUpTargetMs > 100f) SetSeekUiJumping(_catchUpTargetMs);
-                Plugin.Log?.LogInfo(string.Format("回放: 起始目标 {0:F1}s —— 开始静默快进(批量投递网络事件直到目标时刻)。", startAtMs / MidGameStartThresholdMs));
+                Plugin.Log?.LogInfo(string.Format("回放: 起始目标 {0:F1}s —— 开始静默快进(批量投递网络事件直到目标时刻)。", startAtMs / 1000f));
             }
             // The saved play state is consumed once. Without it, replay starts playing.
             bool wasPlaying = true;
