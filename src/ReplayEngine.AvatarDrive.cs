@@ -230,7 +230,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
             float drift = move.sqrMagnitude;
             // Distances are compared squared: above 4 (2 m) the whole ragdoll is teleported and
             // its velocity cleared, so it cannot spring back. Between 0.0025 (5 cm) and 2 m it is
-            // moved part of the way, scaled by HoldSnapDelay. Under 5 cm it is left alone.
+            // moved part of the way, scaled by 0.35. Under 5 cm it is left alone.
             if (drift > 4f)
             {
                 character.refs.ragdoll.MoveAllRigsInDirection(move);
@@ -238,7 +238,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
                 avatar.SnapCount++;
             }
             else if (drift > 0.0025f)
-                character.refs.ragdoll.MoveAllRigsInDirection(move * HoldSnapDelay);
+                character.refs.ragdoll.MoveAllRigsInDirection(move * 0.35f);
         }
         catch (Exception e)
         {

@@ -350,7 +350,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
                 if (!raised.TryGetValue(RaisedKey(r), out var execTimes)) continue;
                 for (int k = 0; k < execTimes.Count; k++)
                 {
-                    if (Mathf.Abs(execTimes[k] - r.TimeMs) > CatchUpEventsPerFrame) continue;
+                    if (Mathf.Abs(execTimes[k] - r.TimeMs) > 3000) continue;
                     r.Skip = true; // 保留内容供核对。
                     collapsed++;
                     break;
@@ -699,9 +699,9 @@ public sealed partial class ReplayEngine : MonoBehaviour
     }
 
     /// <summary>
-    /// The retention time is never below MaxTimelineMarkers.
+    /// The retention time is never below 2 s.
     /// </summary>
-    private static int GetTrajectoryRetentionMs() => Mathf.Max(MaxTimelineMarkers, Mathf.RoundToInt(RecordSettings.TrajectoryRetentionSeconds * 1000f));
+    private static int GetTrajectoryRetentionMs() => Mathf.Max(2000, Mathf.RoundToInt(RecordSettings.TrajectoryRetentionSeconds * 1000f));
 
     /// <summary>
     /// 录制中的本局结束 ⇒ 回放停在当前画面, 不进入游戏结束流程。

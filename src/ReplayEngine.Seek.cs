@@ -600,7 +600,7 @@ namespace PeakRecord
                     return false;
                 }
 
-                if (targetWindow.EndMs - targetWindow.StartMs < LegacyBeachCampfireWindowMs)
+                if (targetWindow.EndMs - targetWindow.StartMs < 2 * SeekEdgeGuardMs)
                 {
                     reason = $"区域 {targetWindow.Segment} 总长不足 60s, 没有安全中部";
                     return false;
