@@ -27,9 +27,9 @@ public sealed partial class ReplayEngine : MonoBehaviour
         {
             CharacterData data = character.data;
             // lookDirection / lookDirection_Flat
-            Vector2 yawA = new Vector2(HalfUtil.Decode(a.Yaw), HalfUtil.Decode(a.Pitch));
-            Vector2 yawB = new Vector2(HalfUtil.Decode(b.Yaw), HalfUtil.Decode(b.Pitch));
-            Vector2 lookValues = Vector2.Lerp(yawA, yawB, t);
+            Vector2 lookA = new Vector2(HalfUtil.Decode(a.Yaw), HalfUtil.Decode(a.Pitch));
+            Vector2 lookB = new Vector2(HalfUtil.Decode(b.Yaw), HalfUtil.Decode(b.Pitch));
+            Vector2 lookValues = Vector2.Lerp(lookA, lookB, t);
             try
             {
                 // If the conversion throws, the previous look direction is kept.
@@ -125,11 +125,11 @@ public sealed partial class ReplayEngine : MonoBehaviour
             CharacterSyncer syncer = avatar.Syncer;
             if (syncer == null) return;
             if (!syncer.enabled) syncer.enabled = true;
-            Vector2 yawA = new Vector2(HalfUtil.Decode(a.Yaw), HalfUtil.Decode(a.Pitch));
-            Vector2 yawB = new Vector2(HalfUtil.Decode(b.Yaw), HalfUtil.Decode(b.Pitch));
+            Vector2 lookA = new Vector2(HalfUtil.Decode(a.Yaw), HalfUtil.Decode(a.Pitch));
+            Vector2 lookB = new Vector2(HalfUtil.Decode(b.Yaw), HalfUtil.Decode(b.Pitch));
             CharacterSyncData data = new CharacterSyncData();
             data.hipLocation = position;
-            data.lookValues = Vector2.Lerp(yawA, yawB, t);
+            data.lookValues = Vector2.Lerp(lookA, lookB, t);
             data.movementInput = new Vector2(HalfUtil.Decode(a.MoveX), HalfUtil.Decode(a.MoveY));
             data.isSprinting = a.Flags.HasFlag(CharFlags.Sprinting);
             data.sinceGrounded = HalfUtil.Decode(a.SinceGrounded);
@@ -427,7 +427,7 @@ public sealed partial class ReplayEngine : MonoBehaviour
             if (c == null) return;
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.Append("部件激活: ");
-            GameObject[] one = {
+            GameObject[] parts = {
                 c.skirt != null ? c.skirt.gameObject : null, c.shorts != null ? c.shorts.gameObject : null,
                 c.skirtShadow != null ? c.skirtShadow.gameObject : null, c.shortsShadow != null ? c.shortsShadow.gameObject : null,
                 c.accessoryRenderer != null ? c.accessoryRenderer.gameObject : null, c.thirdEye != null ? c.thirdEye.gameObject : null,
@@ -437,13 +437,13 @@ public sealed partial class ReplayEngine : MonoBehaviour
             // These labels pair by index with the array above, so any part added there needs a
             // label at the same position.
             string[] names = { "裙", "短裤", "裙影", "短裤影", "配件", "第三眼", "饰带", "勋章", "头影", "身体", "身体影" };
-            for (int i = 0; i < one.Length; i++)
+            for (int i = 0; i < parts.Length; i++)
             {
-                if (one[i] == null) sb.Append(names[i]).Append("=无 ");
+                if (parts[i] == null) sb.Append(names[i]).Append("=无 ");
                 else
                 {
-                    sb.Append(names[i]).Append('=').Append(one[i].activeSelf ? "开" : "关");
-                    Renderer rr = one[i].GetComponent<Renderer>();
+                    sb.Append(names[i]).Append('=').Append(parts[i].activeSelf ? "开" : "关");
+                    Renderer rr = parts[i].GetComponent<Renderer>();
                     if (rr != null && !rr.enabled) sb.Append("(渲染器关)");
                     sb.Append(' ');
                 }

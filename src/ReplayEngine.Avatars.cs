@@ -826,13 +826,13 @@ namespace PeakRecord
                 }
 
                 // 用皮肤颜色作为替身的代表色
-                Customization songleton = Singleton<Customization>.Instance;
+                Customization singleton = Singleton<Customization>.Instance;
                 // Uses the skin color only when the index is inside the skins array. Otherwise the
                 // recorded track color is used.
-                if (songleton != null && songleton.skins != null
-                    && customization.currentSkin < songleton.skins.Length)
+                if (singleton != null && singleton.skins != null
+                    && customization.currentSkin < singleton.skins.Length)
                 {
-                    avatar.Color = songleton.skins[customization.currentSkin].color;
+                    avatar.Color = singleton.skins[customization.currentSkin].color;
                 }
                 else
                 {

@@ -464,7 +464,7 @@ namespace PeakRecord
             bool restartLocal = _restartInProgress;
             // This only applies to a fresh start beyond 1 s. A restart carries its clamp decision
             // in _pendingFreeCamClampAfterCatchUp instead.
-            bool _mldMidGame = !restartLocal && startAtMs > MidGameStartThresholdMs;
+            bool midGameStart = !restartLocal && startAtMs > MidGameStartThresholdMs;
             NormalizeRoster(data);
             Data = data;
             if (!restartLocal)
@@ -527,7 +527,7 @@ namespace PeakRecord
             // away, so it applies to one catch-up only.
             _catchUpClampFreeCam = restartLocal
                 ? _pendingFreeCamClampAfterCatchUp
-                : _mldMidGame;
+                : midGameStart;
             if (restartLocal) _pendingFreeCamClampAfterCatchUp = false;
             // Retry needs an active catch-up and either a restart or a target above 1000 ms. A
             // pure t=0 prologue catch-up on a fresh start therefore runs without the retry queue.
@@ -628,7 +628,7 @@ namespace PeakRecord
             // While catching up, the pause is not applied here even if the restored state was
             // paused.
             if (!Playing && !_catchingUp) ApplyPauseState();
-            if (_mldMidGame && !_catchingUp)
+            if (midGameStart && !_catchingUp)
                 ClampFreeCamToHostAtPlayhead();
         }
 
