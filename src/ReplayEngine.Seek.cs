@@ -783,7 +783,7 @@ namespace PeakRecord
             {
                 object payload = PunCodec.Deserialize(record.Content);
                 object[] arr = payload as object[];
-                if (arr == null && payload is Hashtable h && (h.TryGetValue((byte)245, out object f) || h.TryGetValue((int)245, out f)))
+                if (arr == null && payload is Hashtable h && (h.TryGetValue((byte)245, out object f) || h.TryGetValue(245, out f)))
                     arr = f as object[];
                 // View entries start at index 2. A payload with no entries past that yields null.
                 if (arr == null || arr.Length <= 2) return null;
@@ -795,9 +795,7 @@ namespace PeakRecord
                     // Only entries that are object arrays whose first item is an int contribute a
                     // view id.
                     if (!(u is object[] it) || it.Length == 0) continue;
-                    int viewId;
-                    object vidObj = it[0]; // 首项为 viewID (int)
-                    if (vidObj is int vid) { viewId = vid; ids[m++] = viewId; }
+                    if (it[0] is int viewId) ids[m++] = viewId; // 首项为 viewID (int)
                 }
                 if (m == 0) return null;
                 // The array is trimmed to the ids actually found.
