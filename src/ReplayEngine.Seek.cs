@@ -124,7 +124,7 @@ namespace PeakRecord
                 string reason;
                 // The guard pads the span by 30 s on both sides. Rewinding from 200 s to 150 s
                 // checks campfire events from 120 s to 230 s.
-                if (FindCampfireInRange(clampedTarget - 30000f, start + 30000f, out reason))
+                if (FindCampfireInRange(clampedTarget - SeekCampfireGuardMs, start + SeekCampfireGuardMs, out reason))
                 {
                     Plugin.Log?.LogWarning($"[时间轴] 按键回退被拦截(篝火保护): {FormatSeekTime(start)} -> {FormatSeekTime(clampedTarget)}; {reason}。请拖动时间轴(会重载关卡)而不是按键回退。");
                     ReplayCameraController.PushFeed($"[时间轴] 回退被拦截: {reason}; 请拖时间轴重载");
@@ -161,8 +161,8 @@ namespace PeakRecord
                 float target = Mathf.Clamp(targetMs, 0f, DurationMs);
                 // The window is the span between playhead and target plus 30 s on each side. From
                 // 100 s to 400 s it covers 70 s to 430 s.
-                float lower = Mathf.Min(target, PlayheadMs) - 30000f;
-                float upper = Mathf.Max(target, PlayheadMs) + 30000f;
+                float lower = Mathf.Min(target, PlayheadMs) - SeekCampfireGuardMs;
+                float upper = Mathf.Max(target, PlayheadMs) + SeekCampfireGuardMs;
                 return FindCampfireInRange(lower, upper, out reason);
             }
             catch
@@ -194,8 +194,8 @@ namespace PeakRecord
                     if (e.TimeMs < lo) continue;
                     switch (e.Code)
                     {
-                        case 200: rpcs++; break;       // RPC
-                        case 202: spawns++; break;     // 生成
+                        case PunEventRpc: rpcs++; break;       // RPC
+                        case PunEventInstantiation: spawns++; break;     // 生成
                         case 204: destroys++; break;   // 销毁
                         case 210: transfers++; break;  // 所有权转移
                         // Inside the switch, continue moves to the next record, so other codes
@@ -221,7 +221,7 @@ namespace PeakRecord
         {
             // When IgnoreBeachCampfire is off, every campfire event counts for the guards.
             if (evt == null || !RecordSettings.IgnoreBeachCampfire) return false;
-            if (evt.Value != 0) return false; // 只有区域 0 算海滩营火
+            if (evt.Value != BeachSegmentIndex) return false; // 只有区域 0 算海滩营火
             // 旧录像 Slot=0: 用「游戏开始 60 s 内」兜底, 否则海滩熄灭事件会挡住重开跳转
             if (evt.Slot > 0) return evt.Slot == 1;
             return evt.TimeMs <= LegacyBeachCampfireWindowMs;
@@ -365,22 +365,21 @@ namespace PeakRecord
                 if (!ReplayView.TryCaptureFreeCamPose(out pose) || !pose.Valid) return;
                 Vector3 offset = pose.Position - host;
                 float dist = offset.magnitude;
-                const float clampRadius = 30f;
                 // The 0.01 m tolerance leaves a camera already parked at the radius untouched, so
                 // a second clamp is not applied.
-                if (dist <= clampRadius + 0.01f) return; // 已够近
+                if (dist <= FreeCamHostClampRadius + 0.01f) return; // 已够近
                 Vector3 dir = dist > 0.0001f ? offset / dist : Vector3.forward;
                 // The direction from the host is kept and only the distance shrinks. A camera 50 m
                 // east of the host ends up 30 m east.
-                pose.Position = host + dir * clampRadius;
+                pose.Position = host + dir * FreeCamHostClampRadius;
                 ReplayView.RestoreFreeCamPose(pose);
                 // The message is logged only while _freeCamClampLogged is still unset, so it
                 // appears once.
                 if (!_freeCamClampLogged)
                 {
                     _freeCamClampLogged = true;
-                    Plugin.Log?.LogInfo($"[自由视角] 时间轴跳转后机位距 host {dist:F1}m, 已拉回到 {clampRadius:F0}m 内 (host {hostMs/1000f:F1}s, {hostKind})。");
-                    ReplayCameraController.PushFeed($"[时间轴] 自由视角已拉回 host {clampRadius:F0}m 内");
+                    Plugin.Log?.LogInfo($"[自由视角] 时间轴跳转后机位距 host {dist:F1}m, 已拉回到 {FreeCamHostClampRadius:F0}m 内 (host {hostMs/1000f:F1}s, {hostKind})。");
+                    ReplayCameraController.PushFeed($"[时间轴] 自由视角已拉回 host {FreeCamHostClampRadius:F0}m 内");
                 }
             }
             catch (Exception ex) { Plugin.Log?.LogWarning($"跳转后拉回自由视角失败: {ex.Message}"); }
@@ -587,8 +586,8 @@ namespace PeakRecord
 
                 SeekRegionWindow targetWindow = windows[targetWindowIndex];
                 // A window of 120000..300000 has a safe middle of 150000..270000.
-                int safeLow = targetWindow.StartMs + 30000;
-                int safeHigh = targetWindow.EndMs - 30000;
+                int safeLow = targetWindow.StartMs + SeekEdgeGuardMs;
+                int safeHigh = targetWindow.EndMs - SeekEdgeGuardMs;
                 windowText = safeHigh <= safeLow
                     ? $"区域 {targetWindow.Segment} [{FormatSeekTime(targetWindow.StartMs)}..{FormatSeekTime(targetWindow.EndMs)}] 没有 60s 安全中部"
                     : $"区域 {targetWindow.Segment} 安全窗 {FormatSeekTime(safeLow)}..{FormatSeekTime(safeHigh)}";
@@ -606,20 +605,20 @@ namespace PeakRecord
                     return false;
                 }
 
-                if (targetMs - targetWindow.StartMs < 30000f)
+                if (targetMs - targetWindow.StartMs < SeekEdgeGuardMs)
                 {
                     reason = $"目标距区域 {targetWindow.Segment} 起点不足 30s";
                     return false;
                 }
-                if (targetWindow.EndMs - targetMs < 30000f)
+                if (targetWindow.EndMs - targetMs < SeekEdgeGuardMs)
                 {
                     reason = $"目标距区域 {targetWindow.Segment} 终点不足 30s";
                     return false;
                 }
 
                 // 起点/目标前后 30s 内有非海滩篝火事件则拒绝。
-                float low = Mathf.Min(fromMs, targetMs) - 30000f;
-                float high = Mathf.Max(fromMs, targetMs) + 30000f;
+                float low = Mathf.Min(fromMs, targetMs) - SeekCampfireGuardMs;
+                float high = Mathf.Max(fromMs, targetMs) + SeekCampfireGuardMs;
                 List<RecordEvent> events = Data != null ? Data.Events : null;
                 if (events != null)
                 {
@@ -748,7 +747,7 @@ namespace PeakRecord
                 // The first 3 updates of each view always pass. After that only every
                 // ViewSamplingEvery-th one passes. With a value of 4, counts 1, 2, 3, 4, 8, 12…
                 // get through.
-                if (n <= 3 || n % ViewSamplingEvery == 0) skipAll = false;
+                if (n <= ObservationKeepFirst || n % ViewSamplingEvery == 0) skipAll = false;
             }
             // A record carrying several views is skipped only when every one of them would be
             // skipped.
@@ -774,7 +773,7 @@ namespace PeakRecord
             if (mode == "on") ViewSamplingActive = true;
             else if (mode == "off") ViewSamplingActive = false;
             else ViewSamplingActive = players >= 4;
-            Plugin.Log?.LogInfo($"[观察流抽样] {(ViewSamplingActive ? $"启用（每 {ViewSamplingEvery} 次保留 1 次，每个 view 前 {3} 次必投）" : "关闭 → 全量推流")}(模式={mode}, 玩家 {players} 人)。");
+            Plugin.Log?.LogInfo($"[观察流抽样] {(ViewSamplingActive ? $"启用（每 {ViewSamplingEvery} 次保留 1 次，每个 view 前 {ObservationKeepFirst} 次必投）" : "关闭 → 全量推流")}(模式={mode}, 玩家 {players} 人)。");
         }
 
         private static int[] GetObservationViewIds(NetEventRecord record)
