@@ -236,7 +236,7 @@ namespace PeakRecord
                 // the clamp. 300 events at 40 ms give 12 s, which is raised to the 30 s floor. The
                 // product is converted to double only when it is divided by 1000.0.
                 float estimated = (float)(spanEvents * CatchUpMsPerEventFull / 1000.0);
-                return Mathf.Clamp(estimated, 30f, CatchUpTimeoutMaxSeconds);
+                return Mathf.Clamp(estimated, CatchUpTimeoutMinSeconds, CatchUpTimeoutMaxSeconds);
             }
             catch { return CatchUpTimeoutSeconds; }
         }
