@@ -66,14 +66,15 @@ public static class Program
         if (fire != null) fire.photonView.RPC("Light_Rpc", RpcTarget.All);
         Run(1f);
 
+        string folder = PeakRecord.RecordPack.DefaultExportDirectory();
+        string[] earlier = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.peakrec") : new string[0];
         RunManager.Instance.EndGame();
         string exported = null;
-        string folder = PeakRecord.RecordPack.DefaultExportDirectory();
         for (int i = 0; i < 60 * 60 && exported == null; i++)
         {
             StandInLoop.Step(Frame);
             if (Directory.Exists(folder))
-                exported = Directory.GetFiles(folder, "*.peakrec").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
+                exported = Directory.GetFiles(folder, "*.peakrec").Except(earlier).FirstOrDefault();
         }
         if (exported == null)
         {
