@@ -331,6 +331,10 @@ namespace PeakRecord
             _knownItems.Clear(); _knownLuggage.Clear(); _lastInventory.Clear();
             _obsViewImportant.Clear();
             _obsViewCheckedAt.Clear();
+            _lastVisual.Clear(); _visualPathsSent.Clear(); _lastRendererRefreshMs = 0;
+            _itemSlotByInstance.Clear(); _censusItems.Clear(); _lastItemStates.Clear(); _nextItemSlot = 0;
+            _rpcCount = 0;
+            _syncCount = 0; _syncBytes = 0; _syncCapLogged = false;
             _observationPerfToggle = false;
             _observationPerfSkipped = 0;
             _observationPerfLogged = false;
@@ -1888,7 +1892,8 @@ namespace PeakRecord
                     if (IsFarFromPlayers(item.transform.position)) continue;
 
                     int inst = item.GetInstanceID();
-                    // An instance gets a slot once and is never recorded again by this census.
+                    // An instance gets a slot once per recording and is not recorded again by this
+                    // census until the next recording.
                     if (_itemSlotByInstance.ContainsKey(inst)) continue;
 
                     int slot = _nextItemSlot++;

@@ -203,6 +203,23 @@ namespace PeakRecord.Tests
                     SyncRecord sync = data.Syncs.Single();
                     Assert.Equal((bob.photonView.ViewID, 2), (sync.ViewId, sync.SenderActor));
                     Assert.Contains(data.Inventories, i => i.Actor == 1 && i.ItemIds.SequenceEqual(new[] { GameStandIn.AppleItemID }));
+
+                    // The next recording in the process starts with its own caps, item slots and visual paths.
+                    boot.Run(1f);
+                    for (int i = 0; i < 40000; i++) me.photonView.RPC("RPCA_Args", RpcTarget.Others);
+                    object[] heavy = ((object[])stream[2]).Append(new byte[600000]).ToArray();
+                    for (int i = 0; i < 112; i++) Receive(201, new object[] { PhotonNetwork.ServerTimestamp, (byte)0, heavy }, 2);
+                    RunManager.Instance.EndGame();
+                    RunManager.Instance.StartRun();
+                    boot.Run(2f);
+                    me.photonView.RPC("RPCA_Args", RpcTarget.Others);
+                    Receive(201, stream, 2);
+                    data = PeakRecorder.Instance.Data;
+                    Assert.Equal((1, 1), (data.Syncs.Count, data.Rpcs.Count(r => r.Method == "RPCA_Args")));
+                    Assert.NotNull(data.Visuals.First(v => v.Actor == 1).Paths);
+                    WorldItemState[] states = data.ItemSnapshots.SelectMany(s => s.Items).ToArray();
+                    Assert.NotEmpty(states);
+                    Assert.All(states, i => Assert.Contains(data.Spawns, s => s.Kind == 0 && s.Slot == i.Slot));
                 }
                 finally { typeof(RecordSettings).GetProperty(nameof(RecordSettings.NetEventsEnabled)).SetValue(null, true); }
             }
